@@ -26,6 +26,7 @@ public class ResourceManager : MMSingleton<ResourceManager>
     private bool m_bIsInitialize = false;
     protected float m_IntervalTimer = 0;
     protected float m_fLastUnloadTime = 0f;
+    protected IEnumerator m_AsyncLoadCoroutine;
 
     #region Properties
     public static string AppContentPath
@@ -121,7 +122,7 @@ public class ResourceManager : MMSingleton<ResourceManager>
         // Runs before the coroutine starts, because the coroutine indexes
         // m_LoadingAsyncResItemArray on its first step.
         this.InitializeVariables();
-        BELVOLOR.ResourceLoad.Instance.StartCoroutine(this.CoroutineAsyncLoad());
+        BELVOLOR.ResourceLoad.Instance.StartCoroutine(m_AsyncLoadCoroutine = this.CoroutineAsyncLoad());
 
         if (ResourceItem.LoadFromAssetBundle)
         {
@@ -172,7 +173,7 @@ public class ResourceManager : MMSingleton<ResourceManager>
 
         m_bIsInitialize = false;
 
-        BELVOLOR.ResourceLoad.Instance.StopCoroutine(this.CoroutineAsyncLoad());
+        BELVOLOR.ResourceLoad.Instance.StopCoroutine(m_AsyncLoadCoroutine);
 
         for (int nIndex = 0, nLength = m_LoadingAsyncResItemArray.Length; nIndex < nLength; ++nIndex)
         {

@@ -14,6 +14,8 @@ namespace BELVOLOR
         public string URL_LoginServer;
         //loginserver port
         public int URL_LoginServer_Port;
+        //verify server ip address, replaces the fixed one in NetworkManager when set
+        public string URL_VerifyServer;
 
         static GameSettings ms_Instance;
 
@@ -31,7 +33,7 @@ namespace BELVOLOR
                     MMLib.MMLogger.LogError("本地配置获取失败");
                 }
                 // JSON keys must match the field names URL_Resource, URL_LoginServer and
-                // URL_LoginServer_Port.
+                // URL_LoginServer_Port; URL_VerifyServer may be left out.
                 ms_Instance = LitJson.JsonMapper.ToObject<GameSettings>(content);
             }
             return ms_Instance;

@@ -120,7 +120,7 @@ namespace BELVOLOR
             m_nFcost = new int[m_nGridWidthCount * m_nGridHeighCount + 2];
             m_nParentX = new int[m_nGridWidthCount + 1, m_nGridHeighCount + 1];
             m_nParentY = new int[m_nGridWidthCount + 1, m_nGridHeighCount + 1];
-            m_nPathBank = new int[nLength];
+            m_nPathBank = new int[nLength * 2];
 
             int nIndex = 0;
             for (int j = 0; j < m_nGridHeighCount; j++)

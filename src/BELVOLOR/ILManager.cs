@@ -8,6 +8,7 @@ using ILRuntime.Runtime.Intepreter;
 using System.Reflection;
 
 using MMLib.UI;
+using BELVOLOR.Network;
 using UnityEngine.Events;
 using DG.Tweening;
 using MMLib;
@@ -87,10 +88,10 @@ namespace BELVOLOR
 				return new MMLib.UI.UIEventListener.BasePointerDelegate((UnityEngine.GameObject obj, UnityEngine.EventSystems.PointerEventData eventData) => { ((Action<UnityEngine.GameObject, UnityEngine.EventSystems.PointerEventData>)act)(obj, eventData); });
 			});
 
-			_appdomain.DelegateManager.RegisterMethodDelegate<BELVOLOR.ResourceItem, System.Object>();
-			_appdomain.DelegateManager.RegisterDelegateConvertor<BELVOLOR.ResLoadCallback>((act) =>
+			_appdomain.DelegateManager.RegisterMethodDelegate<ResourceItem, System.Object>();
+			_appdomain.DelegateManager.RegisterDelegateConvertor<ResLoadCallback>((act) =>
 			{
-				return new BELVOLOR.ResLoadCallback((resLoadItem, param) => { ((Action<BELVOLOR.ResourceItem, System.Object>)act)(resLoadItem, param); });
+				return new ResLoadCallback((resLoadItem, param) => { ((Action<ResourceItem, System.Object>)act)(resLoadItem, param); });
 			});
 
 			_appdomain.DelegateManager.RegisterMethodDelegate<UnityEngine.Transform, UnityEngine.UI.LoopScrollBaseData[], System.Int32>();

@@ -124,7 +124,7 @@ namespace BELVOLOR
 		public void ConnectToVerifyServer()
 		{
 			VerifyServerNetwork = new NetworkSystem();
-			VerifyServerNetwork.Init("203.0.113.10", 3564);
+			VerifyServerNetwork.Init(string.IsNullOrEmpty(GameSettings.GetInstance().URL_VerifyServer) ? "203.0.113.10" : GameSettings.GetInstance().URL_VerifyServer, 3564);
 			VerifyServerNetwork.Connect();
 
 			VerifyServerNetwork.OnConnected += delegate (object sender, EventArgs e)

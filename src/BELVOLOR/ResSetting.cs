@@ -4,9 +4,7 @@ using UnityEngine.Events;
 using Hashtable = System.Collections.Hashtable;
 using BestHTTP;
 using System;
-using CumulateResource;
 using DG.Tweening;
-using Spine.Unity;
 using UnityEngine.UI;
 using MMLib;
 

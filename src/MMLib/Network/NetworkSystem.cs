@@ -274,7 +274,7 @@ namespace MMLib.Network
                 {
                     // 接收网络数据
                     NetworkStream stream = _tcpClient.GetStream();
-                    if (stream.CanRead && stream.DataAvailable)
+                    if (stream.CanRead && (stream.DataAvailable || _tcpClient.Client.Poll(0, SelectMode.SelectRead)))
                     {
                         // Appends to the free tail of the buffer, after any partial frame kept
                         // from the last pass.
@@ -284,11 +284,15 @@ namespace MMLib.Network
                             _recvPos += sizeRead;
                             OnDataReceived();
                         }
+                        else
+                            throw new IOException("connection closed by peer");
                     }
                 }
                 catch (Exception e)
                 {
                     // This path raises OnDisconnected on the receive thread, not the main thread.
+                    // Cleared first so that Close does not abort this very thread.
+                    _receiveThread = null;
                     InvokeDisconnected(_tcpClient, new DisconnectEventArgs("read error :" + e.ToString(), -1));
                     break;
                 }

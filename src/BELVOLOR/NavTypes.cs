@@ -1,0 +1,16 @@
+namespace BELVOLOR
+{
+    public enum NavPathStatus
+    {
+        PathInvalid,
+        PathStraight,
+        PathComplete,
+        PathPartial,
+    }
+
+    public enum GridState
+    {
+        Blocked,
+        Traversable,
+    }
+}
