@@ -9,7 +9,6 @@ namespace UnityEngine
         // Stand-in only: the calls made on this system, in order ("Play", "Stop", "Clear").
         [NonSerialized] public readonly List<string> calls = new List<string>();
         public bool isPlaying { get; private set; }
-        public bool isStopped { get { return !isPlaying; } }
         public void Play() { calls.Add("Play"); isPlaying = true; }
         public void Stop() { calls.Add("Stop"); isPlaying = false; }
         public void Clear() { calls.Add("Clear"); }
@@ -61,11 +60,6 @@ namespace UnityEngine
         {
             float s = (v1 - v0) / (t1 - t0);
             return new AnimationCurve(new Keyframe(t0, v0, 0, s), new Keyframe(t1, v1, s, 0));
-        }
-
-        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1)
-        {
-            return new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
         }
 
         // Cubic Hermite between the two keys around t, from their values and tangents; clamped

@@ -11,29 +11,21 @@ namespace UnityEngine
         public float orthographicSize = 5f;
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
-        public float depth;
-        public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
 
         public Camera() { lock (s_Cameras) s_Cameras.Add(this); }
 
         public float aspect { get { return Screen.width / (float)Screen.height; } }
 
-        public static Camera[] allCameras
+        public static Camera main
         {
             get
             {
                 lock (s_Cameras)
                 {
                     s_Cameras.RemoveAll(c => c == null);
-                    return s_Cameras.FindAll(c => c.isActiveAndEnabled).ToArray();
+                    return s_Cameras.Find(c => c.isActiveAndEnabled && c.gameObject.tag == "MainCamera");
                 }
             }
-        }
-
-        public static Camera main
-        {
-            get { return Array.Find(allCameras, c => c.gameObject.tag == "MainCamera"); }
         }
 
         // Screen position (pixels, bottom-left origin) to a world ray through the near plane.
@@ -59,6 +51,5 @@ namespace UnityEngine
         public RenderMode renderMode;
         public Camera worldCamera;
         public int sortingOrder;
-        public float planeDistance = 100f;
     }
 }

@@ -77,11 +77,8 @@ namespace UnityEngine
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-        public bool HasProperty(string name) { return m_Props.ContainsKey(name); }
         public void SetColor(string name, Color value) { m_Props[name] = value; }
         public Color GetColor(string name) { object v; return m_Props.TryGetValue(name, out v) ? (Color)v : default(Color); }
-        public void SetFloat(string name, float value) { m_Props[name] = value; }
-        public float GetFloat(string name) { object v; return m_Props.TryGetValue(name, out v) ? (float)v : 0f; }
         public void SetTexture(string name, Texture value) { m_Props[name] = value; }
         public Texture GetTexture(string name) { object v; return m_Props.TryGetValue(name, out v) ? (Texture)v : null; }
     }

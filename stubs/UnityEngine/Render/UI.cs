@@ -14,14 +14,10 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
-        public bool raycastTarget = true;
-        public Material material;
-        public RectTransform rectTransform { get { return GetComponent<RectTransform>(); } }
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable = true;
     }
 
     public class Text : MaskableGraphic
@@ -34,7 +30,6 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow;
         public VerticalWrapMode verticalOverflow;
         public bool supportRichText = true;
-        public float lineSpacing = 1f;
     }
 
     public abstract class BaseMeshEffect : UIBehaviour { }
@@ -43,14 +38,12 @@ namespace UnityEngine.UI
     {
         public Color effectColor = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance = new Vector2(1f, -1f);
-        public bool useGraphicAlpha = true;
     }
 
     public class Outline : Shadow { }
 
     public abstract class LayoutGroup : UIBehaviour
     {
-        public TextAnchor childAlignment;
     }
 
     public class GridLayoutGroup : LayoutGroup
