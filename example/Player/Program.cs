@@ -14,6 +14,8 @@ public static class Program
     const BindingFlags kFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
     static readonly List<Component> m_Components = new List<Component>();
     static GameObject m_Object;
+    static readonly System.Diagnostics.Stopwatch m_Clock = System.Diagnostics.Stopwatch.StartNew();
+    static double m_NextFrame;
 
     public static int Main(string[] args)
     {
@@ -43,12 +45,25 @@ public static class Program
             Fill(c);
         }
         m_Object.SetActive(true);
-        Engine.Step();
+        Frames(1);
         string line;
-        while ((line = Console.ReadLine()) != null && Run(line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)))
+        while ((line = Console.ReadLine()) != null)
         {
+            try
+            {
+                if (!Run(line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)))
+                {
+                    break;
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("error: " + (e is TargetInvocationException ? e.InnerException : e).Message);
+            }
         }
         Engine.Quit();
+        // Ends the process even if the project left a foreground thread running.
+        Environment.Exit(0);
         return 0;
     }
 
@@ -96,9 +111,9 @@ public static class Program
         }
         switch (w[0])
         {
-            case "frames": Engine.Step(int.Parse(w[1])); break;
-            case "key": Engine.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); Engine.Step(); break;
-            case "click": Engine.Click(Single(w[1]), Single(w[2])); Engine.Step(); break;
+            case "frames": Frames(int.Parse(w[1])); break;
+            case "key": Engine.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); Frames(1); break;
+            case "click": Engine.Click(Single(w[1]), Single(w[2])); Frames(1); break;
             case "pause": Engine.Pause(true); break;
             case "resume": Engine.Pause(false); break;
             case "quit": return false;
@@ -108,6 +123,21 @@ public static class Program
             default: Console.WriteLine("unknown command: " + w[0]); break;
         }
         return true;
+    }
+
+    // Frames at most 60 a second, as a player synced to the display runs them.
+    static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++)
+        {
+            Engine.Step();
+            m_NextFrame = Math.Max(m_NextFrame + 1.0 / 60, m_Clock.Elapsed.TotalSeconds);
+            int wait = (int)((m_NextFrame - m_Clock.Elapsed.TotalSeconds) * 1000);
+            if (wait > 0)
+            {
+                System.Threading.Thread.Sleep(wait);
+            }
+        }
     }
 
     static void Call(string name, string[] args)

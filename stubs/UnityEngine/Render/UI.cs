@@ -16,9 +16,7 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Text : MaskableGraphic
     {
@@ -42,9 +40,7 @@ namespace UnityEngine.UI
 
     public class Outline : Shadow { }
 
-    public abstract class LayoutGroup : UIBehaviour
-    {
-    }
+    public abstract class LayoutGroup : UIBehaviour { }
 
     public class GridLayoutGroup : LayoutGroup
     {
