@@ -162,6 +162,7 @@ public class ResourceManager : MMSingleton<ResourceManager>
             List<AsyncLoadResItem> loadingResItemList = m_LoadingAsyncResItemArray[nIndex];
             loadingResItemList.Clear();            
         }
+        m_AsyncLoadResItemDict.Clear();
     }
 
     public void Terminate()

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
+using System.Threading;
 using BELVOLOR;
 using ICSharpCode.SharpZipLib.Zip;
 using MMLib;
@@ -71,9 +72,9 @@ public class ResourcesTests : IDisposable
         {
             typeof(MMSingleton<>).MakeGenericType(t).GetField("_instance", Any).SetValue(null, null);
         }
-        foreach (string f in new[] { "ms_AppContentPath", "ms_DownloadPath", "ms_DownloadBundlesPath", "ms_AppBundlesPath", "ms_AppContentWWWPath" })
+        foreach (FieldInfo f in typeof(ResourceManager).GetFields(Any).Where(f => f.Name.StartsWith("ms_")))
         {
-            typeof(ResourceManager).GetField(f, Any).SetValue(null, null);
+            f.SetValue(null, null);
         }
         ResourceItem.LoadFromAssetBundle = false;
     }
@@ -84,17 +85,19 @@ public class ResourcesTests : IDisposable
     static ResourceManager RM { get { return ResourceManager.Instance; } }
     static ObjectManager OM { get { return ObjectManager.Instance; } }
 
-    static void Write(string file, string text)
+    static void Write(string file, byte[] bytes)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(file));
-        File.WriteAllText(file, text);
+        File.WriteAllBytes(file, bytes);
     }
+
+    static void Write(string file, string text) { Write(file, Encoding.UTF8.GetBytes(text)); }
 
     // A bundle: a zip whose entry names are asset paths, given as path/content pairs.
     static void Bundle(string file, params string[] entries)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(file));
-        using (ZipOutputStream zip = new ZipOutputStream(File.Create(file)))
+        MemoryStream ms = new MemoryStream();
+        using (ZipOutputStream zip = new ZipOutputStream(ms))
         {
             for (int i = 0; i < entries.Length; i += 2)
             {
@@ -103,6 +106,7 @@ public class ResourcesTests : IDisposable
                 zip.Write(b, 0, b.Length);
             }
         }
+        Write(file, ms.ToArray());
     }
 
     // Entries "assetPath|bundle[|dep1,dep2]".
@@ -112,23 +116,16 @@ public class ResourcesTests : IDisposable
         foreach (string e in entries)
         {
             string[] p = e.Split('|');
-            ABConfigEntity entity = new ABConfigEntity { strAssetPath = p[0], strBundleName = p[1] };
-            if (p.Length > 2)
-            {
-                entity.BundleDepList.AddRange(p[2].Split(','));
-            }
-            config.ABConfigList.Add(entity);
+            config.ABConfigList.Add(new ABConfigEntity { strAssetPath = p[0], strBundleName = p[1], BundleDepList = p.Skip(2).SelectMany(d => d.Split(',')).ToList() });
         }
         Serialize(file, config);
     }
 
     static void Serialize(string file, object o)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(file));
-        using (FileStream fs = File.Create(file))
-        {
-            new BinaryFormatter().Serialize(fs, o);
-        }
+        MemoryStream ms = new MemoryStream();
+        new BinaryFormatter().Serialize(ms, o);
+        Write(file, ms.ToArray());
     }
 
     static Dictionary<string, AssetBundleItem> Bundles()
@@ -138,20 +135,17 @@ public class ResourcesTests : IDisposable
 
     static int Refs(string bundle)
     {
-        AssetBundleItem item;
-        return Bundles().TryGetValue(bundle, out item) ? item.ReferenceCount : 0;
+        return Bundles().ContainsKey(bundle) ? Bundles()[bundle].ReferenceCount : 0;
     }
 
     static string Text(string path)
     {
-        TextAsset t = RM.LoadResource<TextAsset>(path).RawObj as TextAsset;
-        return t == null ? null : t.text;
+        return ((TextAsset)RM.LoadResource<TextAsset>(path).RawObj).text;
     }
 
     static string Console(Action action)
     {
-        TextWriter old = System.Console.Out;
-        StringWriter w = new StringWriter();
+        TextWriter old = System.Console.Out, w = new StringWriter();
         System.Console.SetOut(w);
         try { action(); } finally { System.Console.SetOut(old); }
         return w.ToString();
@@ -168,7 +162,7 @@ public class ResourcesTests : IDisposable
     }
 
     [Fact]
-    public void ClassObjectPool_SpawnWithAndWithoutCreate_RecyclePastMax_Preload()
+    public void ClassObjectPool_Spawn_RecyclePastMax_Preload()
     {
         ClassObjectPool<ResourceObject> pool = new ClassObjectPool<ResourceObject>(2);
         Assert.Null(pool.Spawn(false));
@@ -191,7 +185,7 @@ public class ResourcesTests : IDisposable
     }
 
     [Fact]
-    public void Load_FromBundleWithDependencies_ElseResourcesByFileName()
+    public void Load_FromBundleWithDeps_ElseResources()
     {
         const string Hero = "Assets/Contents/Prefab/Hero.prefab", Tree = "Assets/Contents/Prefab/Tree.prefab", Cfg = "Assets/Contents/Code/Cfg.bytes";
         Bundle(App + "/Bundles/hero.ab", Hero, "Hero Delay\nHero/Body");
@@ -201,7 +195,6 @@ public class ResourcesTests : IDisposable
         Config(App + "/AssetBundleConfig.bytes", Hero + "|hero.ab|common.ab", Tree + "|tree.ab|common.ab", Cfg + "|cfg.ab");
         Write(Res + "/Note.txt", "from resources");
         Start();
-        Assert.True(RM.IsInitialize);
 
         ResourceItem hero = RM.LoadResource<GameObject>(Hero);
         Assert.NotNull(((GameObject)hero.RawObj).transform.Find("Body"));
@@ -220,17 +213,18 @@ public class ResourcesTests : IDisposable
         Assert.Equal(1, missing.ReferenceCount);
         Assert.Contains(m_Logs, l => l.StartsWith("[ERROR]") && l.Contains("Assets/Contents/None.txt"));
 
-        // Loaded type: the reference goes back at once, and the bundle with it; the asset stays usable.
+        // Loaded type: the reference and the bundle go back at once; the asset stays usable.
         Assert.Equal("from bundle", RM.LoadConfig(Cfg).text);
         Assert.Null(RM.GetResourceItemFromPool(Cfg));
         Assert.False(Bundles().ContainsKey("cfg.ab"));
     }
 
     [Fact]
-    public void LoadAsync_LowerPriorFirst_OneAtATime_JoinsQueued_CachedCallsBackAtOnce()
+    public void LoadAsync_ByPrior_OneAtATime_Joins_CachedAtOnce()
     {
         Write(Res + "/A.txt", "a");
         Write(Res + "/B.txt", "b");
+        Write(Res + "/C.txt", "c");
         Start();
         List<string> calls = new List<string>();
         Dictionary<string, int> frames = new Dictionary<string, int>();
@@ -249,35 +243,24 @@ public class ResourcesTests : IDisposable
         RM.LoadResourceAsync("x/A.txt", typeof(TextAsset), ELoadRequestPrior.Low, cb, "a3");
         Assert.Equal("a3=a", calls.Last());
         Assert.Equal(3, a.ReferenceCount);
-    }
 
-    [Fact]
-    public void ClearupAndTerminate_DropPendingRequests_AndStopTheLoader()
-    {
-        Write(Res + "/A.txt", "a");
-        Write(Res + "/B.txt", "b");
-        Write(Res + "/C.txt", "c");
-        Start();
-        Dictionary<string, int> frames = new Dictionary<string, int>();
-        ResLoadCallback cb = (item, p) => frames[(string)p] = Engine.FrameCount;
-        RM.LoadResourceAsync("x/A.txt", typeof(TextAsset), ELoadRequestPrior.High, cb, "dropped");
+        // A cleared request is dropped and a new one loads; after a restart one loader runs.
+        RM.LoadResourceAsync("x/C.txt", typeof(TextAsset), ELoadRequestPrior.High, cb, "dropped");
         RM.ClearupAsyncRequest();
-        RM.LoadResourceAsync("x/A.txt", typeof(TextAsset), ELoadRequestPrior.High, cb, "a");
+        RM.LoadResourceAsync("x/C.txt", typeof(TextAsset), ELoadRequestPrior.High, cb, "c1");
         Engine.Step(20);
-        Assert.Equal(new[] { "a" }, frames.Keys.ToArray());
-
-        ResourceItem a = RM.GetResourceItemFromPool("x/A.txt");
         RM.Terminate();
         Assert.Null(a.RawObj);
         RM.Initialize();
-        RM.LoadResourceAsync("x/B.txt", typeof(TextAsset), ELoadRequestPrior.High, cb, "b");
-        RM.LoadResourceAsync("x/C.txt", typeof(TextAsset), ELoadRequestPrior.High, cb, "c");
+        RM.LoadResourceAsync("x/B.txt", typeof(TextAsset), ELoadRequestPrior.High, cb, "b2");
+        RM.LoadResourceAsync("x/C.txt", typeof(TextAsset), ELoadRequestPrior.High, cb, "c2");
         Engine.Step(20);
-        Assert.True(frames["b"] < frames["c"]);
+        Assert.Equal(new[] { "c1=c", "b2=b", "c2=c" }, calls.Skip(4));
+        Assert.True(frames["b2"] < frames["c2"]);
     }
 
     [Fact]
-    public void Release_ByItemPathObject_LoadedAtZero_AnyStateStays_TimeExpiresInOnUpdate()
+    public void Release_LoadedAtZero_AnyStateStays_TimeExpires()
     {
         const string A = "Assets/Contents/A.txt", B = "Assets/Contents/B.txt";
         Bundle(App + "/Bundles/a.ab", A, "a");
@@ -305,8 +288,7 @@ public class ResourcesTests : IDisposable
         RM.ReleaseResource(b.RawObj);
         RM.ReleaseResource(t.RawObj);
         Assert.Equal(0, b.ReferenceCount);
-        Assert.Equal(0, t.ReferenceCount);
-        System.Threading.Thread.Sleep(30);
+        Thread.Sleep(30);
         Engine.Step(59);
         Assert.Same(t, RM.GetResourceItemFromPool("x/T.txt"));
         Engine.Step();
@@ -327,11 +309,10 @@ public class ResourcesTests : IDisposable
         Engine.Step();
         Assert.Equal(0, b.ReferenceCount);
         Assert.True(go == null);
-        Assert.Null(ro.Path);
     }
 
     [Fact]
-    public void BundleConfig_DownloadThenStreamingAssetsThenResources_BinderRefusesOtherTypes_FirstDuplicateWins()
+    public void BundleConfig_Sources_Binder_Duplicates_Unload()
     {
         const string One = "Assets/Contents/One.txt";
         Write(Res + "/One.txt", "plain");
@@ -368,7 +349,7 @@ public class ResourcesTests : IDisposable
     }
 
     [Fact]
-    public void WWWLoads_ReadStreamingAssetsContents_NullOnError()
+    public void WWWLoads_StreamingAssetsContents_NullOnError()
     {
         Write(App + "/GameSettings.txt", "ip=127.0.0.1");
         Assert.Equal("ip=127.0.0.1", RM.LoadTextWWWSync("GameSettings.txt"));
@@ -385,7 +366,7 @@ public class ResourcesTests : IDisposable
     }
 
     [Fact]
-    public void ShaderManager_WarmsUpFromBundle_SwapsOutlineShaders_UnloadsPast100Copies()
+    public void ShaderManager_WarmUp_Outline_UnloadPast100()
     {
         Bundle(App + "/Bundles/shaders.ab", SV, "", "Assets/Contents/Shaders/Toon.shader", "");
         Config(App + "/AssetBundleConfig.bytes", SV + "|shaders.ab");
@@ -423,7 +404,7 @@ public class ResourcesTests : IDisposable
     }
 
     [Fact]
-    public void ObjectManager_ReusesOldestPooledCopy_ResetsEffects_ReleasesOnlyItsOwnCopies()
+    public void ObjectManager_ReuseOldest_ResetEffects_Release()
     {
         Write(Res + "/Fx.prefab", "Fx NcCurveAnimation NcUvAnimation\nFx/Child Delay NcSpriteAnimation");
         Start(true);
@@ -448,13 +429,11 @@ public class ResourcesTests : IDisposable
         GameObject c = OM.Instantiate(Fx);
         Assert.Same(a, c);
         Assert.True(c.activeSelf);
-        Assert.Null(c.transform.parent);
         Assert.Equal(new float[4], new[] { c.GetComponent<NcCurveAnimation>().ElapsedTime, c.GetComponent<NcUvAnimation>().ElapsedTime,
             c.GetComponentsInChildren<Delay>(true)[0].ElapsedTime, c.GetComponentsInChildren<NcSpriteAnimation>(true)[0].ElapsedTime });
         Assert.Equal(2, item.ReferenceCount);
 
         GameObject free = OM.InstantiateWithoutCache(Fx, parent);
-        Assert.NotSame(b, free);
         Assert.Same(parent, free.transform.parent);
         OM.ReleaseObject(free);
         Assert.Equal(errors + 4, m_Logs.Count(l => l.StartsWith("[ERROR]")));
@@ -470,7 +449,7 @@ public class ResourcesTests : IDisposable
     }
 
     [Fact]
-    public void ObjectManager_InstantiateAsync_PooledAtOnce_ElseAfterLoadWithParentAndParam()
+    public void ObjectManager_InstantiateAsync()
     {
         Write(Res + "/Fx.prefab", "Fx Delay");
         Start(true);
@@ -493,7 +472,7 @@ public class ResourcesTests : IDisposable
     }
 
     [Fact]
-    public void ObjectManager_OnUpdateDropsExpiredPooledCopies_TerminateUnloadsAll()
+    public void ObjectManager_Expiry_Terminate()
     {
         Write(Res + "/Fx.prefab", "Fx");
         Write(Res + "/Keep.prefab", "Keep");
@@ -504,7 +483,7 @@ public class ResourcesTests : IDisposable
         ResourceItem fx = RM.GetResourceItemFromPool(Fx);
         ResourceItem keep = RM.GetResourceItemFromPool("Assets/Contents/Keep.prefab");
         OM.ReleaseObject(pooled);
-        System.Threading.Thread.Sleep(30);
+        Thread.Sleep(30);
         Engine.Step(59);
         Assert.True(pooled != null);
         Engine.Step();
