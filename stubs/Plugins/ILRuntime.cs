@@ -206,13 +206,36 @@ namespace ILRuntime.Runtime.Enviorment
             var inst = new ILTypeInstance((ILType)t, obj);
             foreach (var kv in CrossBindingAdaptors)
             {
-                if (kv.Key.IsAssignableFrom(t.ReflectionType))
+                if (Covers(kv.Key, t.ReflectionType))
                 {
                     inst.CLRInstance = kv.Value.CreateCLRInstance(this, inst);
                     break;
                 }
             }
             return inst;
+        }
+
+        bool IsScript(Type t)
+        {
+            IType it;
+            return t.FullName != null && LoadedTypes.TryGetValue(t.FullName, out it) && it.ReflectionType == t;
+        }
+
+        // CLR code sees script types as ILTypeInstance, so a script IComparer<Item> stands for IComparer<ILTypeInstance>.
+        bool Covers(Type baseType, Type script)
+        {
+            if (baseType.IsAssignableFrom(script))
+            {
+                return true;
+            }
+            foreach (Type i in script.GetInterfaces())
+            {
+                if (i.IsGenericType && baseType == i.GetGenericTypeDefinition().MakeGenericType(Array.ConvertAll(i.GetGenericArguments(), a => IsScript(a) ? typeof(ILTypeInstance) : a)))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         public object Invoke(string type, string method, object instance, params object[] p)
@@ -247,8 +270,9 @@ namespace ILRuntime.Runtime.Enviorment
             var args = new object[ps.Length];
             for (int i = 0; p != null && i < p.Length && i < args.Length; i++)
             {
-                // Script objects go in as themselves unless the parameter takes the wrapper as it is.
-                args[i] = ps[i].ParameterType.IsInstanceOfType(p[i]) ? p[i] : Native(p[i]);
+                // Script code gets its own objects, not their wrappers, unless only the wrapper fits the parameter.
+                object n = Native(p[i]);
+                args[i] = ps[i].ParameterType.IsInstanceOfType(n) || !ps[i].ParameterType.IsInstanceOfType(p[i]) ? n : p[i];
             }
             try
             {
