@@ -146,7 +146,7 @@ public static class Program
         {
             for (Type t = c.GetType(); t != null; t = t.BaseType)
             {
-                MethodInfo m = t.GetMethods(kFlags).FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length);
+                MethodInfo m = t.GetMethods(kFlags | BindingFlags.Static).FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length);
                 if (m != null)
                 {
                     ParameterInfo[] ps = m.GetParameters();

@@ -39,7 +39,6 @@ namespace Live2D.Cubism.Framework.Raycasting
     {
         public CubismDrawable Drawable;
         public float Distance;
-        public Vector3 Position;
     }
 
     public class CubismRaycaster : MonoBehaviour
@@ -53,7 +52,7 @@ namespace Live2D.Cubism.Framework.Raycasting
                 float distance;
                 if (d.GetComponent<CubismRaycastable>() != null && d.WorldBounds.IntersectRay(ray, out distance) && distance <= maximumDistance)
                 {
-                    hits.Add(new CubismRaycastHit { Drawable = d, Distance = distance, Position = ray.GetPoint(distance) });
+                    hits.Add(new CubismRaycastHit { Drawable = d, Distance = distance });
                 }
             }
             hits.Sort((a, b) => a.Distance.CompareTo(b.Distance));

@@ -113,7 +113,7 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options) { GUI.Record("Label", Place(text, 0f), text); }
         public static bool Button(string text, params GUILayoutOption[] options) { return GUI.Record("Button", Place(text, 12f), text); }
-        public static void Space(float pixels) { Grow(Top, pixels, pixels, 0f); }
+        public static void Space(float pixels) { Grow(Top, Top.Horizontal ? pixels : 0f, Top.Horizontal ? 0f : pixels, 0f); }
 
         static void Begin(bool horizontal)
         {
