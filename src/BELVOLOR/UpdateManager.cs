@@ -459,6 +459,7 @@ namespace BELVOLOR
             }
             else
             {
+                InvokeErrorToUI();
                 ChangePhaseWhenError();
             }
         }
