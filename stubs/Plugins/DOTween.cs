@@ -18,8 +18,7 @@ namespace DG.Tweening
         internal Action m_Capture;
         internal Action<float> m_Apply;
         internal bool m_Started;
-        public bool IsActive { get; internal set; }
-        public object Target { get { return m_Target; } }
+        internal bool IsActive;
 
         // Returns false once the tween has completed.
         internal bool Advance(float dt)
