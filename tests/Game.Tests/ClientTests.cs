@@ -73,17 +73,8 @@ public class ClientTests : IDisposable
         Engine.Reset();
         Time.captureFramerate = 30;
         Screen.sleepTimeout = SleepTimeout.SystemSetting;
-        foreach (Type t in new[] { typeof(UpdateManager), typeof(ReflectionManager), typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager),
-            typeof(ObjectManager), typeof(CoroutineManager), typeof(LocalizationHelper), typeof(TimeCountDownManager), typeof(NetworkManager), typeof(MMLogger) })
-        {
-            typeof(MMSingleton<>).MakeGenericType(t).GetField("_instance", Any).SetValue(null, null);
-        }
-        foreach (FieldInfo f in typeof(ResourceManager).GetFields(Any).Where(f => f.Name.StartsWith("ms_")))
-        {
-            f.SetValue(null, null);
-        }
-        typeof(GameSettings).GetField("ms_Instance", Any).SetValue(null, null);
-        ResourceItem.LoadFromAssetBundle = false;
+        TestState.ResetManagers(typeof(UpdateManager), typeof(ReflectionManager), typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager),
+            typeof(ObjectManager), typeof(CoroutineManager), typeof(LocalizationHelper), typeof(TimeCountDownManager), typeof(NetworkManager), typeof(MMLogger));
         GameMainUnity.Instance = null;
         m_Events.Clear();
         UpdateManager.Instance.UpdateEvents += a => m_Events.Add((a.Status, a.Msg, a.NowSize, a.TotalSize));

@@ -106,21 +106,14 @@ public class HotUpdateTests : IDisposable
         Console.SetOut(m_OldOut);
         Engine.Reset();
         Fresh();
-        ResourceItem.LoadFromAssetBundle = false;
         Time.captureFramerate = 0;
         Environment.SetEnvironmentVariable("UNITY_DATA_PATH", m_OldData);
     }
 
     static void Fresh()
     {
-        foreach (Type t in new[] { typeof(ReflectionManager), typeof(ILManager), typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager), typeof(ObjectManager), typeof(CoroutineManager), typeof(TimeCountDownManager), typeof(MMLogger) })
-        {
-            typeof(MMSingleton<>).MakeGenericType(t).GetField("_instance", Any).SetValue(null, null);
-        }
-        foreach (string f in new[] { "ms_AppContentPath", "ms_DownloadPath", "ms_DownloadBundlesPath", "ms_AppBundlesPath", "ms_AppContentWWWPath" })
-        {
-            typeof(ResourceManager).GetField(f, Any).SetValue(null, null);
-        }
+        TestState.ResetManagers(typeof(ReflectionManager), typeof(ILManager), typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager),
+            typeof(ObjectManager), typeof(CoroutineManager), typeof(TimeCountDownManager), typeof(MMLogger));
         SandboxGameDriver.Instance = null;
     }
 

@@ -21,10 +21,7 @@ public class NavigationTests : IDisposable
         Directory.CreateDirectory(Path.Combine(m_Dir, "Resources"));
         Environment.SetEnvironmentVariable("UNITY_DATA_PATH", m_Dir);
         Engine.Reset();
-        ResetSingleton<GridNavManager>();
-        ResetSingleton<GridNavDataProvider>();
-        ResetSingleton<ResourceManager>();
-        ResetSingleton<AssetBundleManager>();
+        TestState.ResetManagers(typeof(GridNavManager), typeof(GridNavDataProvider), typeof(ResourceManager), typeof(AssetBundleManager));
         ResourceManager.Instance.Initialize();
     }
 
@@ -33,13 +30,8 @@ public class NavigationTests : IDisposable
         Environment.SetEnvironmentVariable("UNITY_DATA_PATH", m_OldData);
         Environment.SetEnvironmentVariable("UNITY_SCENE", m_OldScene);
         Engine.Reset();
-        ResetSingleton<GridNavManager>();
+        TestState.ResetManagers(typeof(GridNavManager));
         Directory.Delete(m_Dir, true);
-    }
-
-    static void ResetSingleton<T>() where T : new()
-    {
-        typeof(MMLib.MMSingleton<T>).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
     }
 
     // rows[0] is z = 0; '.' walkable, 'a' area 1 only, '#' static block; cell height = x + 10 z.
@@ -116,7 +108,7 @@ public class NavigationTests : IDisposable
     {
         foreach (string path in new[] { null, "", "Assets/Contents/Nav/Missing.bytes" })
         {
-            ResetSingleton<GridNavManager>();
+            typeof(MMLib.MMSingleton<GridNavManager>).GetField("_instance", TestState.Any).SetValue(null, null);
             Nav.Initialize(path);
             Assert.Equal(0, Nav.GridNodeLength);
             Vector3 pos = V(0.5f, 0.5f);

@@ -13,20 +13,14 @@ using Xunit;
 
 public class PackageTests : IDisposable
 {
-    const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance;
-    readonly string m_Root, m_OldData, m_OldPersist;
-    readonly List<string> m_Logs = new List<string>();
+    readonly TempPaths m_Paths = new TempPaths();
+    readonly string m_Root;
+    readonly LogLines m_Logs = new LogLines();
     readonly List<UpdatingEventArgs> m_Events = new List<UpdatingEventArgs>();
     readonly List<bool> m_Done = new List<bool>();
     bool m_TmpWhileUpdating;
     TestHttpServer m_Server;
     PackageFileEntity m_Pkg;
-
-    class LogCapture : IMMLoggerListener
-    {
-        public List<string> Lines;
-        public void Log(string message) { Lines.Add(message); }
-    }
 
     class Unzip : IUnzipCallback
     {
@@ -48,17 +42,12 @@ public class PackageTests : IDisposable
 
     public PackageTests()
     {
-        m_OldData = Environment.GetEnvironmentVariable("UNITY_DATA_PATH");
-        m_OldPersist = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_PATH");
-        m_Root = Path.Combine(Path.GetTempPath(), "pkgtests_" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(m_Root);
-        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", m_Root + "/Assets");
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_PATH", m_Root + "/Persist");
+        m_Root = m_Paths.Root;
         Fresh();
         Engine.Reset();
         Time.captureFramerate = 10;
         MMSingleton<MMLogger>.Instance.Init();
-        MMSingleton<MMLogger>.Instance.AddListener(new LogCapture { Lines = m_Logs });
+        MMSingleton<MMLogger>.Instance.AddListener(m_Logs);
     }
 
     public void Dispose()
@@ -71,23 +60,13 @@ public class PackageTests : IDisposable
         Engine.Reset();
         Fresh();
         MMSingleton<MMLogger>.Instance.Uninit();
-        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", m_OldData);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_PATH", m_OldPersist);
-        Directory.Delete(m_Root, true);
+        m_Paths.Dispose();
     }
 
     static void Fresh()
     {
-        foreach (Type t in new[] { typeof(UpdateManager), typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager), typeof(LocalizationHelper), typeof(CoroutineManager), typeof(ZIPManager) })
-        {
-            typeof(MMSingleton<>).MakeGenericType(t).GetField("_instance", Any).SetValue(null, null);
-        }
-        foreach (string f in new[] { "ms_AppContentPath", "ms_DownloadPath", "ms_DownloadBundlesPath", "ms_AppBundlesPath", "ms_AppContentWWWPath" })
-        {
-            typeof(ResourceManager).GetField(f, Any).SetValue(null, null);
-        }
-        typeof(GameSettings).GetField("ms_Instance", Any).SetValue(null, null);
-        ResourceItem.LoadFromAssetBundle = false;
+        TestState.ResetManagers(typeof(UpdateManager), typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager), typeof(LocalizationHelper),
+            typeof(CoroutineManager), typeof(ZIPManager));
     }
 
     string App { get { return m_Root + "/Assets/StreamingAssets/Contents"; } }

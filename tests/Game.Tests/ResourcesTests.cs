@@ -19,15 +19,10 @@ public class ResourcesTests : IDisposable
 {
     const string Fx = "Assets/Contents/Fx/Fx.prefab";
     const string SV = "Assets/Contents/Shaders/ShaderVariants.shadervariants";
-    const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance;
-    readonly string m_Root, m_OldData, m_OldPersist;
-    readonly List<string> m_Logs = new List<string>();
-
-    class LogCapture : IMMLoggerListener
-    {
-        public List<string> Lines;
-        public void Log(string message) { Lines.Add(message); }
-    }
+    const BindingFlags Any = TestState.Any;
+    readonly TempPaths m_Paths = new TempPaths();
+    readonly string m_Root;
+    readonly LogLines m_Logs = new LogLines();
 
     // Pumps the managers as the game root's Update does.
     class Pump : MonoBehaviour
@@ -41,17 +36,12 @@ public class ResourcesTests : IDisposable
 
     public ResourcesTests()
     {
-        m_OldData = Environment.GetEnvironmentVariable("UNITY_DATA_PATH");
-        m_OldPersist = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_PATH");
-        m_Root = Path.Combine(Path.GetTempPath(), "restests_" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Res);
-        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", m_Root + "/Assets");
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_PATH", m_Root + "/Persist");
+        m_Root = m_Paths.Root;
         Fresh();
         Engine.Reset();
         Time.captureFramerate = 10;
         MMSingleton<MMLogger>.Instance.Init();
-        MMSingleton<MMLogger>.Instance.AddListener(new LogCapture { Lines = m_Logs });
+        MMSingleton<MMLogger>.Instance.AddListener(m_Logs);
     }
 
     public void Dispose()
@@ -61,22 +51,12 @@ public class ResourcesTests : IDisposable
         Engine.Reset();
         Fresh();
         MMSingleton<MMLogger>.Instance.Uninit();
-        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", m_OldData);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_PATH", m_OldPersist);
-        Directory.Delete(m_Root, true);
+        m_Paths.Dispose();
     }
 
     static void Fresh()
     {
-        foreach (Type t in new[] { typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager), typeof(ObjectManager) })
-        {
-            typeof(MMSingleton<>).MakeGenericType(t).GetField("_instance", Any).SetValue(null, null);
-        }
-        foreach (FieldInfo f in typeof(ResourceManager).GetFields(Any).Where(f => f.Name.StartsWith("ms_")))
-        {
-            f.SetValue(null, null);
-        }
-        ResourceItem.LoadFromAssetBundle = false;
+        TestState.ResetManagers(typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager), typeof(ObjectManager));
     }
 
     string Res { get { return m_Root + "/Assets/Resources"; } }

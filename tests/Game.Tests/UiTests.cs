@@ -22,11 +22,11 @@ using L = MMLib.LocalizationHelper;
 public class UiTests : IDisposable
 {
     const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance;
-    readonly string m_Root, m_OldData, m_OldPersist;
+    readonly TempPaths m_Paths = new TempPaths();
+    readonly string m_Root;
     readonly CultureInfo m_Culture = Thread.CurrentThread.CurrentCulture;
 
     public class Pt { public int X; public string N; }
-    class Lines : List<string>, IMMLoggerListener { public void Log(string m) { Add(m); } }
     class Data : LoopScrollBaseData { public override float GetSize() { return 90f; } }
     class Solo : MMMonoSingleton<Solo> { public int Inits; protected override void OnInit() { Inits++; } }
     class Pump : MonoBehaviour { void Update() { TimeCountDownManager.Instance.OnUpdate(); } }
@@ -34,12 +34,8 @@ public class UiTests : IDisposable
     // Each test gets its own dataPath and persistentDataPath, fresh singletons and 8 frames a second.
     public UiTests()
     {
-        m_OldData = Environment.GetEnvironmentVariable("UNITY_DATA_PATH");
-        m_OldPersist = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_PATH");
-        m_Root = Path.Combine(Path.GetTempPath(), "uitests_" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(m_Root + "/Assets/Resources");
+        m_Root = m_Paths.Root;
         Directory.CreateDirectory(m_Root + "/Assets/StreamingAssets/Contents");
-        Env(m_Root + "/Assets", m_Root + "/Persist");
         Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
         Fresh();
         Time.captureFramerate = 8;
@@ -49,27 +45,16 @@ public class UiTests : IDisposable
     {
         Fresh();
         Thread.CurrentThread.CurrentCulture = m_Culture;
-        Env(m_OldData, m_OldPersist);
-        Directory.Delete(m_Root, true);
+        m_Paths.Dispose();
     }
-
-    static void Env(string data, string persist) { Environment.SetEnvironmentVariable("UNITY_DATA_PATH", data); Environment.SetEnvironmentVariable("UNITY_PERSISTENT_PATH", persist); }
 
     static void Set(Type t, string field, object target, object value) { t.GetField(field, Any).SetValue(target, value); }
 
     static void Fresh()
     {
         Engine.Reset();
-        foreach (Type t in new[] { typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager), typeof(L), typeof(MMLogger), typeof(TimeManager), typeof(TimeCountDownManager), typeof(CoroutineManager) })
-        {
-            Set(typeof(MMSingleton<>).MakeGenericType(t), "_instance", null, null);
-        }
-        foreach (string f in new[] { "ms_AppContentPath", "ms_DownloadPath", "ms_DownloadBundlesPath", "ms_AppBundlesPath", "ms_AppContentWWWPath" })
-        {
-            Set(typeof(ResourceManager), f, null, null);
-        }
-        Set(typeof(GameSettings), "ms_Instance", null, null);
-        ResourceItem.LoadFromAssetBundle = false;
+        TestState.ResetManagers(typeof(ResourceManager), typeof(AssetBundleManager), typeof(ShaderManager), typeof(L), typeof(MMLogger), typeof(TimeManager),
+            typeof(TimeCountDownManager), typeof(CoroutineManager));
     }
 
     void Res(string name, string text) { File.WriteAllText(m_Root + "/Assets/Resources/" + name, text); }
@@ -371,7 +356,7 @@ public class UiTests : IDisposable
     [Fact]
     public void Logger_SilentBeforeInitThenPrefixedPerChannel()
     {
-        var lines = new Lines();
+        var lines = new LogLines();
         string console = Capture(() =>
         {
             MMLogger.Log("early");
