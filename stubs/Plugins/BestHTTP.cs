@@ -67,6 +67,7 @@ namespace BestHTTP
         readonly List<byte[]> m_Pending = new List<byte[]>();
         HttpWebRequest m_Web;
         bool m_Done;
+        HTTPRequestStates m_EndState;
         bool m_ProgressChanged;
 
         public HTTPRequest(Uri uri) : this(uri, HTTPMethods.Get, null) { }
@@ -246,13 +247,14 @@ namespace BestHTTP
         {
             if (State != HTTPRequestStates.Aborted)
             {
-                State = state;
+                m_EndState = state;
                 Exception = e;
                 m_Done = true;
             }
         }
 
         // Main thread: hands out progress, streamed fragments and the end; true once the request is over.
+        // The end state is taken only here, so an Abort before the end is handed out still takes.
         internal bool Deliver()
         {
             bool progress, done;
@@ -266,6 +268,10 @@ namespace BestHTTP
                 progress = m_ProgressChanged;
                 m_ProgressChanged = false;
                 done = m_Done;
+                if (done)
+                {
+                    State = m_EndState;
+                }
                 fragments = new List<byte[]>(m_Pending);
                 m_Pending.Clear();
             }
