@@ -87,6 +87,7 @@ public class NetworkTests : IDisposable
             peer.GetStream().Write(all, part[0], part[1] - part[0]);
             Thread.Sleep(80);
         }
+        WaitFor(() => ((System.Collections.ICollection)Field(link, "_receiveDataQueue")).Count == 4, null);
         Assert.Equal(new[] { "connected" }, Events());
         link.Update();
         Assert.Equal(new[] { "connected", "msg 1 0A-0B", "msg 2 14", "msg 3 ", "msg 4 28-29-2A" }, Events());
@@ -149,8 +150,7 @@ public class NetworkTests : IDisposable
     {
         NetworkSystem link = Connected(out TcpClient peer);
         peer.GetStream().Write(Frame(1, 1).Concat(Frame(2, 2)).ToArray(), 0, 18);
-        Thread.Sleep(150);
-        Assert.Equal(2, ((System.Collections.ICollection)Field(link, "_receiveDataQueue")).Count);
+        WaitFor(() => ((System.Collections.ICollection)Field(link, "_receiveDataQueue")).Count == 2, null);
         Thread receiver = (Thread)Field(link, "_receiveThread");
         link.Close();
         Assert.True(receiver.Join(2000));
