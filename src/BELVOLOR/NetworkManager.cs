@@ -147,8 +147,7 @@ namespace BELVOLOR
 					}
 				};
 
-			// Verify server messages never clear a forced wait, and the verify link is not pumped
-			// in Update or closed in Close.
+			// Verify server messages never clear a forced wait.
 			VerifyServerNetwork.OnMessage += delegate (int msgId, byte[] msgData)
 				{
 					if (null != OnVSMessageReceived)
@@ -214,6 +213,11 @@ namespace BELVOLOR
 			{
 				GameLogicNetwork.Update();
 			}
+
+			if (VerifyServerNetwork != null)
+			{
+				VerifyServerNetwork.Update();
+			}
 		}
 
 		/// <summary>
@@ -231,6 +235,12 @@ namespace BELVOLOR
 			{
 				GameLogicNetwork.Close();
 				GameLogicNetwork = null;
+			}
+
+			if (VerifyServerNetwork != null)
+			{
+				VerifyServerNetwork.Close();
+				VerifyServerNetwork = null;
 			}
 		}
 

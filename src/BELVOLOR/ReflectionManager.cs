@@ -76,8 +76,9 @@ namespace BELVOLOR
 
         public void UpdateServerTime()
         {
-            // Unlike the other calls this one has no null checks and throws if the type or method
-            // is missing or Initialize has not run.
+            // Does nothing until Initialize has loaded the assembly; a missing type or method
+            // still throws.
+            if (null == _huAssembly) return;
             var mgr = _huAssembly.GetType("DQ.CS2GSHandler");
             MethodInfo methodInfo;
             methodInfo = mgr.GetMethod("ReqServerTime");

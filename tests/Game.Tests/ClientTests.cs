@@ -308,6 +308,18 @@ public class ClientTests : IDisposable
     [Fact]
     public void Pause_StoresLeaveTime_ResumeUnder45sResyncsElseResets()
     {
+        // A short absence on the update popup, before the hot-update game is loaded.
+        Site101();
+        StartClient();
+        Assert.True(StepUntil(() => Has(UpdateStatus.HAVE_UPDATE)));
+        PlayerPrefs.SetString("LeaveTime", DateTime.Now.AddSeconds(-10).ToString());
+        Engine.Pause(false);
+        Assert.Contains("[TapDB] onResume", Output);
+        Assert.DoesNotContain("Exception", Output);
+        m_Server.Dispose();
+        Fresh();
+        m_Out.GetStringBuilder().Clear();
+
         GameMainUnity root = StartUpToDate();
         Engine.Pause(true);
         Assert.True(Math.Abs((DateTime.Now - DateTime.Parse(PlayerPrefs.GetString("LeaveTime"))).TotalSeconds) < 5);

@@ -37,7 +37,6 @@ public class NetworkTests : IDisposable
     public void Dispose()
     {
         NetworkManager.Instance.Close();
-        NetworkManager.Instance.VerifyServerNetwork?.Close();
         m_Links.ForEach(l => l.Close());
         m_Peers.ForEach(p => p.Close());
         m_Listener.Stop();
@@ -176,7 +175,7 @@ public class NetworkTests : IDisposable
             nm.ConnectToLoginServer();
             nm.ConnectToGameServer("127.0.0.1", Port(m_Listener2));
             nm.ConnectToVerifyServer();
-            Action pump = () => { nm.Update(); nm.VerifyServerNetwork.Update(); };
+            Action pump = nm.Update;
             WaitFor(() => Events().Length == 3, pump);
             TcpClient ls = Accept(m_Listener), gs = Accept(m_Listener2), vs = Accept(verify);
             nm.SendMsgToLS(11, new StringValue { Value = "ls" });
@@ -191,6 +190,13 @@ public class NetworkTests : IDisposable
             vs.Close();
             WaitFor(() => Events().Length == 9, null);
             Assert.Equal(new[] { "GS 100022 gs", "GS connected", "GS disconnected -1", "LS 100011 ls", "LS connected", "LS disconnected -1", "VS 100033 vs", "VS connected", "VS disconnected -1" }, Events().OrderBy(e => e, StringComparer.Ordinal));
+
+            nm.ConnectToVerifyServer();
+            WaitFor(() => Events().Length == 10, pump);
+            vs = Accept(verify);
+            nm.Close();
+            Assert.Null(nm.VerifyServerNetwork);
+            Assert.Equal(0, vs.GetStream().Read(new byte[1], 0, 1));
         }
         finally
         {
