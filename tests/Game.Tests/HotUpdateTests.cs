@@ -282,7 +282,7 @@ public class HotUpdateTests : IDisposable
         rm.LogicResetGame(new object[] { true });
         rm.ReloadLoginScene();
         rm.Exit();
-        Assert.Throws<NullReferenceException>(() => rm.UpdateServerTime());
+        rm.UpdateServerTime();
         ILManager.Instance.Update();
         ILManager.Instance.LateUpdate();
         ILManager.Instance.Terminate();
