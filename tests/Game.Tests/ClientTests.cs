@@ -42,7 +42,11 @@ public class ClientTests : IDisposable
         {
             File.Copy(Path.Combine(repo, "Assets/Resources", f), m_Root + "/Assets/Resources/" + f);
         }
-        Directory.CreateDirectory(App);
+        Directory.CreateDirectory(App + "/Bundles");
+        foreach (string f in new[] { "AssetBundleConfig.bytes", "Bundles/shaders.ab" })
+        {
+            File.Copy(Path.Combine(repo, "Assets/StreamingAssets/Contents", f), App + "/" + f);
+        }
         Directory.CreateDirectory(Site + "/Bundles");
         Environment.SetEnvironmentVariable("UNITY_DATA_PATH", m_Root + "/Assets");
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_PATH", m_Root + "/Persist");
@@ -166,6 +170,7 @@ public class ClientTests : IDisposable
         Assert.Equal("UpdatePopup", root.UpdateUI.name);
         Assert.NotNull(root.UpdateUI.GetComponent<UpdatePopup>());
         Assert.Equal(SleepTimeout.NeverSleep, Screen.sleepTimeout);
+        Assert.True(((ShaderVariantCollection)typeof(ShaderManager).GetField("m_ShaderVariantCollection", Any).GetValue(ShaderManager.Instance)).isWarmedUp);
         Assert.Equal(analytics, Output.Contains("[TapDB] onStart"));
         Assert.Equal(analytics, Output.Contains("[TalkingDataGA] OnStart"));
     }
