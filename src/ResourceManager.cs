@@ -182,7 +182,7 @@ public class ResourceManager : MMSingleton<ResourceManager>
             loadingResItemList.Clear();
         }
 
-        m_AsyncLoadResItemDict = null;
+        m_AsyncLoadResItemDict.Clear();
 
         foreach (KeyValuePair<string, ResourceItem> item in m_ResourceItemLoadedPool)
         {
@@ -204,6 +204,12 @@ public class ResourceManager : MMSingleton<ResourceManager>
         m_AsyncLoadResItemDict.Clear();
 
         m_ResourceItemLoadedPool.Clear();
+
+        // After a Terminate the loader coroutine is stopped and starts again here.
+        if (!m_bIsInitialize)
+        {
+            BELVOLOR.ResourceLoad.Instance.StartCoroutine(m_AsyncLoadCoroutine = this.CoroutineAsyncLoad());
+        }
 
         if (ResourceItem.LoadFromAssetBundle)
         {
@@ -301,16 +307,26 @@ public class ResourceManager : MMSingleton<ResourceManager>
                     resourceItem.RawType = asyncLoadResItem.ResType;
                     yield return resourceItem.AsyncLoad();
 
+                    // A synchronous load of the same path meanwhile cached its own item; the
+                    // callbacks share that one and this copy gives its bundles back.
+                    ResourceItem cachedItem = GetResourceItemFromPool(resourceItem.Path);
+                    if (cachedItem != null)
+                    {
+                        resourceItem.Unload();
+                        resourceItem = cachedItem;
+                    }
+
                     int nCallbackLength = asyncLoadResItem.CallbackList.Count;
                     for (int nIndexCb = 0; nIndexCb < nCallbackLength; ++nIndexCb)
                     {
                         AsyncLoadCallback asyncLoadCallback = asyncLoadResItem.CallbackList[nIndexCb];
                         if (asyncLoadCallback != null && asyncLoadCallback.OnAsyncLoadFinish != null)
                         {
-                            asyncLoadCallback.OnAsyncLoadFinish(resourceItem, asyncLoadCallback.Param1);
-                            // Each callback that is invoked gets its own reference, so every
-                            // receiver must release once. A null callback adds no reference.
+                            // Each callback that is invoked gets its own reference, taken before
+                            // it runs, so every receiver must release once. A null callback adds
+                            // no reference.
                             CacheReourceItem(resourceItem);
+                            asyncLoadCallback.OnAsyncLoadFinish(resourceItem, asyncLoadCallback.Param1);
                             m_AsyncLoadCallbackPool.Recycle(asyncLoadCallback);
                         }
                     }
@@ -339,8 +355,8 @@ public class ResourceManager : MMSingleton<ResourceManager>
         ResourceItem resourceItem = this.GetResourceItemFromPool(strPath);
         if (resourceItem != null)
         {
-            fnResLoadCallback(resourceItem, param1);
             CacheReourceItem(resourceItem);
+            fnResLoadCallback(resourceItem, param1);
             return;
         }
 

@@ -240,6 +240,37 @@ public class ResourcesTests : IDisposable
     }
 
     [Fact]
+    public void LoadAsync_ReleaseInCallback_SyncLoadMeanwhile_AfterTerminate()
+    {
+        Write(Res + "/A.txt", "a");
+        Write(Res + "/B.txt", "b");
+        Start();
+        ResLoadCallback release = (item, p) => RM.ReleaseResource(item);
+        // The reference is taken before the callback runs, cached or freshly loaded.
+        ResourceItem b = RM.LoadResource<TextAsset>("x/B.txt", EUnloadResType.Loaded);
+        RM.LoadResourceAsync("x/B.txt", typeof(TextAsset), ELoadRequestPrior.High, release, null, EUnloadResType.Loaded);
+        Assert.Equal(1, b.ReferenceCount);
+        Assert.NotNull(b.RawObj);
+        RM.LoadResourceAsync("x/A.txt", typeof(TextAsset), ELoadRequestPrior.High, release, null, EUnloadResType.Loaded);
+        Engine.Step(20);
+        Assert.Null(RM.GetResourceItemFromPool("x/A.txt"));
+
+        // A synchronous load while the request waits: the callback gets the cached item.
+        ResourceItem got = null;
+        RM.LoadResourceAsync("x/A.txt", typeof(TextAsset), ELoadRequestPrior.High, (item, p) => got = item, null, EUnloadResType.Loaded);
+        ResourceItem a = RM.LoadResource<TextAsset>("x/A.txt", EUnloadResType.Loaded);
+        Engine.Step(20);
+        Assert.Same(a, got);
+        Assert.Equal(2, a.ReferenceCount);
+
+        RM.Terminate();
+        RM.ReInitialize();
+        RM.LoadResourceAsync("x/A.txt", typeof(TextAsset), ELoadRequestPrior.High, (item, p) => got = item);
+        Engine.Step(20);
+        Assert.Equal("a", ((TextAsset)got.RawObj).text);
+    }
+
+    [Fact]
     public void Release_LoadedAtZero_AnyStateStays_TimeExpires()
     {
         const string A = "Assets/Contents/A.txt", B = "Assets/Contents/B.txt";
