@@ -105,11 +105,17 @@ namespace BELVOLOR
                 resourceObject = m_ResourceObjectClassPool.Spawn(true);
                 resourceObject.Path = strPrefabPath;
                 resourceObject.ResItem = resourceItem;
-                // When the load yields no asset, CloneObject stays null and null is returned, yet
-                // the ResourceObject is still taken from the pool.
+                // When the load yields no asset, the reference and the ResourceObject go back and
+                // null is returned.
                 if (resourceItem.RawObj != null)
                 {
                     resourceObject.CloneObject = Object.Instantiate(resourceItem.RawObj) as GameObject;
+                }
+                else
+                {
+                    resourceObject.Unload();
+                    m_ResourceObjectClassPool.Recycle(resourceObject);
+                    return null;
                 }
             }
             resourceObject.LastUseTime = Time.realtimeSinceStartup;
@@ -181,7 +187,8 @@ namespace BELVOLOR
             }
 
             ResourceObject resourceObject = m_ResourceObjectClassPool.Spawn(true);
-            // If the asset is missing, the callback still runs and receives a null clone.
+            // If the asset is missing, the callback still runs and receives a null clone; the
+            // reference and the ResourceObject go back.
             if (resourceItem.RawObj != null)
             {
                 resourceObject.Path = resourceItem.Path;
@@ -196,6 +203,11 @@ namespace BELVOLOR
                         m_ResourceObjectCacheDict.Add(nCloneInstanceID, resourceObject);// 缓存ResourceObject
                     }
                 }
+            }
+            else
+            {
+                MMSingleton<ResourceManager>.Instance.ReleaseResource(resourceItem);
+                m_ResourceObjectClassPool.Recycle(resourceObject);
             }
             if (asyncInstantiateCallback.fnResInstantiateCallback != null)
             {
@@ -241,6 +253,14 @@ namespace BELVOLOR
             {
                 ResourceObject resourceObject = resourceList[0];
                 resourceList.RemoveAt(0);
+                // A copy destroyed while pooled (with its old parent) is let go and the next one
+                // is tried.
+                if (resourceObject.CloneObject == null)
+                {
+                    resourceObject.Unload();
+                    m_ResourceObjectClassPool.Recycle(resourceObject);
+                    return GetResourceObjectFromRecyclePool(strPath);
+                }
                 resourceObject.IsPooled = false;
 
                 if (resourceObject.CloneObject != null)

@@ -480,6 +480,13 @@ public class ResourcesTests : IDisposable
         Assert.Same(first, got[1].Key);
         Assert.Equal("p2", got[1].Value);
         Assert.True(first.activeSelf);
+
+        // A pooled copy destroyed with its old parent gives way to a fresh copy.
+        OM.ReleaseObject(OM.Instantiate(Fx, parent));
+        UnityEngine.Object.Destroy(parent.gameObject);
+        Engine.Step();
+        Assert.True(OM.Instantiate(Fx) != null);
+        Assert.Equal(2, RM.GetResourceItemFromPool(Fx).ReferenceCount);
     }
 
     [Fact]
