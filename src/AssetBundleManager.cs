@@ -36,6 +36,7 @@ public class AssetBundleManager : MMSingleton<AssetBundleManager>
     /// </summary>
     public void Initialize()
     {
+        IsInitialize = false;
         m_AssetBundleConfigDictionary = new Dictionary<string, ABConfigEntity>();
         m_LoadedBundleItemDict = new Dictionary<string, AssetBundleItem>();
 
