@@ -509,7 +509,7 @@ namespace BELVOLOR
             {
                 return false;
             }
-            // When the query lands on the cell this unit is already recorded as occupying, that
+            // When the query lands on a cell this unit is already recorded as occupying, that
             // cell carries the unit's own count. It is only treated as blocked if it is statically
             // blocked or counts at least 2, meaning someone else is there too.
             if (nBlockSize == 1)
@@ -519,21 +519,21 @@ namespace BELVOLOR
                     return IsStaticBlocked(nGridIndexX, nGridIndexZ) || (GetDynamicBlock(nGridIndexX, nGridIndexZ) >= 2);
                 }
             }
-            else
+            else if (nRefGridIndexX != -1 && nRefGridIndexY != -1)
             {
 
-                // For a multi-cell unit the footprint is centred on the query cell, which always
-                // contains that cell. So this loop returns on the query cell itself, and the
-                // result does not depend on nRefGridIndexX/Y.
+                // For a multi-cell unit the footprint is the one AddBlock placed, centred on the
+                // recorded cell nRefGridIndexX/Y; -1 there means nothing is placed, so there is no
+                // own count to discount.
                 int nHalf = nBlockSize / 2;
                 int nLeft = nGridIndexX;
                 int nRight = nGridIndexX ;
                 int nTop = nGridIndexZ ;
                 int nBottom = nGridIndexZ ;
                 //这个是中心点偏左下的格子
-                nLeft =nGridIndexX - nHalf;
+                nLeft =nRefGridIndexX - nHalf;
                 nRight = nLeft + nBlockSize - 1;
-                nTop = nGridIndexZ- nHalf;
+                nTop = nRefGridIndexY- nHalf;
                 nBottom = nTop + nBlockSize - 1;
                 for (int j = nTop; j <= nBottom; j++)
                 {
@@ -579,6 +579,7 @@ namespace BELVOLOR
                 bool bFind = false;
                 int nFindX = 0;
                 int nFindY = 0;
+                int nFindDist = 0;
                 for (int j = nMinY; j <= nMaxY; j++)
                 {
                     for (int k = (int)(nMinX); k <= (int)(nMaxX); k++)
@@ -595,13 +596,17 @@ namespace BELVOLOR
                         {
                             continue;
                         }
+                        // Keeps the traversable cell nearest the centre cell; on ties the first
+                        // one scanned, lower row first, then lower column.
+                        int nDist = (k - nCenterX) * (k - nCenterX) + (j - nCenterY) * (j - nCenterY);
+                        if (bFind && nDist >= nFindDist)
+                        {
+                            continue;
+                        }
                         bFind = true;
                         nFindX = k;
                         nFindY = j;
-                        // This break only leaves the inner x loop. Later rows keep scanning and
-                        // overwrite the hit, so the result is the first traversable cell of the
-                        // last row that has one. It is not the cell closest to the target.
-                        break;
+                        nFindDist = nDist;
                     }
                 }
                 if (bFind)

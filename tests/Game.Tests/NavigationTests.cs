@@ -274,6 +274,12 @@ public class NavigationTests : IDisposable
         Assert.False(Nav.IsBlocked(pos, ref x, ref y, 0));
         int other = -1, otherY = -1;
         Assert.True(Nav.IsBlocked(pos, ref other, ref otherY, 1));
+        // A 3-cell unit counts only its own footprint's cells; placed away or not yet placed.
+        Assert.True(Nav.IsBlocked(pos, ref big, ref bigY, 3));
+        int bx = -1, by = -1;
+        Nav.AddBlock(V(2.5f, 2.5f), ref bx, ref by, 3);
+        Assert.True(Nav.IsBlocked(pos, ref bx, ref by, 3));
+        Assert.False(Nav.IsBlocked(V(2.5f, 1.5f), ref bx, ref by, 3));
         Nav.AddBlock(pos);
         Assert.True(Nav.IsBlocked(pos, ref x, ref y, 1));
         Assert.False(Nav.IsBlocked(V(2.5f, 0.5f), ref big, ref bigY, 3));
@@ -287,7 +293,7 @@ public class NavigationTests : IDisposable
     {
         Load(1f, "#.#", "###", "##.");
         Near(new Vector3(1.2f, 7f, 0.7f), Nav.FindNearestWalkableGrid(new Vector3(1.2f, 7f, 0.7f), Walk));
-        Near(new Vector3(2.5f, 7f, 2.5f), Nav.FindNearestWalkableGrid(new Vector3(1.5f, 7f, 1.5f), Walk));
+        Near(new Vector3(1.5f, 7f, 0.5f), Nav.FindNearestWalkableGrid(new Vector3(1.5f, 7f, 1.5f), Walk));
         Near(new Vector3(0.5f, 7f, 2.5f), Nav.FindNearestWalkableGrid(new Vector3(0.5f, 7f, 2.5f), Walk, 1));
     }
 
