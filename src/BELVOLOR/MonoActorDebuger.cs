@@ -131,7 +131,9 @@ namespace BELVOLOR
         #region Message Interface
         void Awake()
         {
-
+            // A leave time left by an earlier session is no absence of this one; Unity's resume
+            // call at launch comes before Start and must not reset the game.
+            PlayerPrefs.DeleteKey("LeaveTime");
         }
 
 

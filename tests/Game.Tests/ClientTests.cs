@@ -313,9 +313,13 @@ public class ClientTests : IDisposable
     [Fact]
     public void Pause_StoresLeaveTime_ResumeUnder45sResyncsElseResets()
     {
-        // A short absence on the update popup, before the hot-update game is loaded.
+        // An earlier session's leave time at launch, where Unity resumes before Start; then a
+        // short absence on the update popup, before the hot-update game is loaded.
         Site101();
-        StartClient();
+        PlayerPrefs.SetString("LeaveTime", DateTime.Now.AddSeconds(-60).ToString());
+        new GameObject("GameMainUnity").AddComponent<GameMainUnity>();
+        Engine.Pause(false);
+        Engine.Step();
         Assert.True(StepUntil(() => Has(UpdateStatus.HAVE_UPDATE)));
         PlayerPrefs.SetString("LeaveTime", DateTime.Now.AddSeconds(-10).ToString());
         Engine.Pause(false);
