@@ -145,7 +145,7 @@ namespace BELVOLOR.Sandbox
                 });
             });
             
-            _appdomain.DelegateManager.RegisterMethodDelegate<UnityEngine.GameObject>();
+            _appdomain.DelegateManager.RegisterMethodDelegate<UnityEngine.GameObject, object>();
             _appdomain.DelegateManager.RegisterDelegateConvertor<ResInstantiateCallback>((act) =>
             {
                 return new ResInstantiateCallback((cloneObject, param1) =>
