@@ -98,9 +98,13 @@ public class AXESDKBrige : MonoBehaviour
 	    bool bSupport = false;
 	    if (Application.platform == RuntimePlatform.Android)
 	    {
-		    AndroidJavaClass player = new AndroidJavaClass("com.unity3d.player.UnityPlayer"); 
-		    AndroidJavaObject instance = player.GetStatic<AndroidJavaObject>("currentActivity");
-		    bSupport = instance.Call<bool>("IsSupportExit");	   
+		    using (AndroidJavaClass player = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
+		    {
+			    using (AndroidJavaObject instance = player.GetStatic<AndroidJavaObject>("currentActivity"))
+			    {
+				    bSupport = instance.Call<bool>("IsSupportExit");
+			    }
+		    }
 	    } 
 		return bSupport;
    }
@@ -112,9 +116,13 @@ public class AXESDKBrige : MonoBehaviour
 	    string strChannel = "0";
 	    if (Application.platform == RuntimePlatform.Android)
 	    {
-		    AndroidJavaClass player = new AndroidJavaClass("com.unity3d.player.UnityPlayer"); 
-		    AndroidJavaObject instance = player.GetStatic<AndroidJavaObject>("currentActivity"); 
-		    strChannel = instance.Call<string>("GetChannelID");	   
+		    using (AndroidJavaClass player = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
+		    {
+			    using (AndroidJavaObject instance = player.GetStatic<AndroidJavaObject>("currentActivity"))
+			    {
+				    strChannel = instance.Call<string>("GetChannelID");
+			    }
+		    }
 	    }
 	    return strChannel;
    }
