@@ -240,24 +240,26 @@ namespace MMLib.Network
                 return;
             }
 
-            _recvPos = 0;
-            _receiveDataQueue.Clear();
-
             if (_receiveThread != null)
             {
                 _receiveThread.Abort();
+                _receiveThread.Join();
                 _receiveThread = null;
             }
+
+            _recvPos = 0;
+            _receiveDataQueue.Clear();
+
             try
             {
                 _tcpClient.Client.Shutdown(SocketShutdown.Both);
                 _tcpClient.GetStream().Close();
-                _tcpClient.Close();
             }
             catch (Exception e)
             {
                 MMLogger.Log(e.ToString());
             }
+            _tcpClient.Close();
             _tcpClient = null;
         }
 
@@ -290,6 +292,12 @@ namespace MMLib.Network
                 }
                 catch (Exception e)
                 {
+                    // Close aborts this thread and then clears the link itself. The abort can
+                    // arrive wrapped in the IOException of a read.
+                    if ((System.Threading.Thread.CurrentThread.ThreadState & System.Threading.ThreadState.AbortRequested) != 0)
+                    {
+                        break;
+                    }
                     // This path raises OnDisconnected on the receive thread, not the main thread.
                     // Cleared first so that Close does not abort this very thread.
                     _receiveThread = null;
