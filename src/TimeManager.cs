@@ -82,19 +82,24 @@ public class TimeManager : MMSingleton<TimeManager>
         m_nUpdateTimer += nUpdateDelta;
 
         // Walking backwards keeps unvisited indices valid after RemoveAt. Callbacks due together
-        // run newest first.
+        // run newest first. A due entry leaves the list before its callback runs, so a CancelInvoke
+        // there cannot recycle it again; if that call shrinks the list, the index is pulled back.
         for (int index = m_TimeEntityList.Count - 1; index >= 0; --index)
         {
             TimeEntity timeEntity = m_TimeEntityList[index];
             if (m_nUpdateTimer >= timeEntity.Time)
             {
+                m_TimeEntityList.RemoveAt(index);
                 if (timeEntity.Function != null)
                 {
                     timeEntity.Function();
                 }
                 
-                m_TimeEntityList.RemoveAt(index);
                 m_TimeEntityPool.Recycle(timeEntity);
+                if (index > m_TimeEntityList.Count)
+                {
+                    index = m_TimeEntityList.Count;
+                }
             }
         }
     }

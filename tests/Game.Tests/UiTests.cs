@@ -293,6 +293,11 @@ public class UiTests : IDisposable
         Assert.Equal(2, log.Count);
         tm.OnUpdate(1);
         Assert.Equal("baa", string.Concat(log));
+        TimeManager.TimeFunction d = null;
+        d = () => { log.Add("d"); tm.CancelInvoke(d); tm.CancelInvoke(a); };
+        tm.Invoke(a, 5); tm.Invoke(b, 5); tm.Invoke(d, 5);
+        tm.OnUpdate(5);
+        Assert.Equal("baadb", string.Concat(log));
     }
 
     [Fact]
