@@ -55,11 +55,15 @@ namespace MMLib
         {
             OnDestroyBefore();
 
+            // A scene-placed or duplicate copy that is not the instance leaves the singleton alone.
+            if (!ReferenceEquals(_instance, this))
+                return;
+
             //只销毁Monobehaviour对象，不销毁实例
             if (_instance != null)
                 Destroy(_instance);
 
-            // The flag is static and never reset, so after any instance of T is destroyed,
+            // The flag is static and never reset, so after the instance of T is destroyed,
             // Instance returns null for the rest of the run.
             isDestory = true;
 

@@ -456,6 +456,7 @@ public class UiTests : IDisposable
         ResourceLoad placed = new GameObject("rl").AddComponent<ResourceLoad>();
         CoroutineBehaviour host = CoroutineBehaviour.Instance;
         Assert.Same(placed, ResourceLoad.Instance);
+        new GameObject("dup", typeof(Solo));
         SceneManager.LoadSceneAsync("Other");
         Engine.Step(2);
         Assert.True(s == Solo.Instance && host == CoroutineBehaviour.Instance && s && host && !placed);
