@@ -111,7 +111,7 @@ namespace BELVOLOR
         }
 
         /// <summary>
-        /// Once per end of frame: runs and clears the end-of-frame callbacks, then fires the
+        /// Once per end of frame: runs and removes the end-of-frame callbacks, then fires the
         /// delayed ones that are due.
         /// </summary>
         private IEnumerator ProcessCoroutineEndFrame()
@@ -132,7 +132,8 @@ namespace BELVOLOR
                         }
                     }
 
-                    m_EndFrameCoroutineList.Clear();
+                    // Only the callbacks run here go; any they added run at the next end of frame.
+                    m_EndFrameCoroutineList.RemoveRange(0, nLength);
                 }
 
                 nLength = m_SecondsCoroutineList.Count;

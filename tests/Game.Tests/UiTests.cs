@@ -336,7 +336,7 @@ public class UiTests : IDisposable
         var cm = CoroutineManager.Instance;
         cm.Initialize();
         int end = 0, late = 0, gone = 0, ticks = 0;
-        cm.InvokeEndFrame(() => end++);
+        cm.InvokeEndFrame(() => cm.InvokeEndFrame(() => end++));
         cm.Invoke(() => late++, 0.25f);
         Engine.Step(3);
         Assert.Equal(new[] { 1, 0 }, new[] { end, late });
