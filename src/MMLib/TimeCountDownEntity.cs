@@ -172,11 +172,12 @@ namespace MMLib
 
             // Time.deltaTime is scaled game time, so the countdown follows Time.timeScale.
             this._value -= Time.deltaTime * scale;
-            // The counter deactivates here only when a finish callback is set.
+            // The counter deactivates here only when a finish callback is set, before that callback
+            // runs, so a callback that sets a new value and calls Start restarts it.
             if (this._value <= 0f && _onFinished != null)
             {
-                _onFinished();
                 _isActived = false;
+                _onFinished();
             }
             #endregion
 

@@ -301,14 +301,14 @@ public class UiTests : IDisposable
     }
 
     [Fact]
-    public void CountDown_CrossingsAndOneFinishOnlyThroughOnUpdate()
+    public void CountDown_CrossingsAndARestartingFinishOnlyThroughOnUpdate()
     {
         var log = new List<string>();
         TimeCountDownEntity e1 = new TimeCountDownEntity(), e2 = new TimeCountDownEntity();
         e1.SetValue(3600.0625f);
         Func<string, Action<int, int, int>> on = k => (h, m, s) => log.Add(k + h + "," + m + "," + s);
         e1.SetOnSecond(on("s")); e1.SetOnMinute(on("m")); e1.SetOnHour(on("h"));
-        e2.SetValue(0.1875f); e2.SetOnFinished(() => log.Add("fin"));
+        e2.SetValue(0.1875f); e2.SetOnFinished(() => { log.Add("fin"); if (log.Count < 5) { e2.SetValue(0.25f); e2.Start(); } });
         e1.Start(); e2.Start();
         TimeCountDownManager.Instance.AddToPool(e1); TimeCountDownManager.Instance.AddToPool(e2);
         Engine.Step(1);
@@ -317,7 +317,7 @@ public class UiTests : IDisposable
         Engine.Step(1);
         Assert.Equal("s0,59,3599 m0,59,3599 h0,59,3599", string.Join(" ", log));
         Engine.Step(4);
-        Assert.Equal("s0,59,3599 m0,59,3599 h0,59,3599 fin", string.Join(" ", log));
+        Assert.Equal("s0,59,3599 m0,59,3599 h0,59,3599 fin fin", string.Join(" ", log));
         Assert.True(e1.IsActive && !e2.IsActive);
     }
 
