@@ -111,14 +111,14 @@ public class UiTests : IDisposable
         Set(typeof(StyleText), "m_SizeStyle", t, StyleText.SizeStyle.大展示); t.UpdateSize();
         Assert.Equal(48, t.fontSize);
         // The text is reloaded on enable only when the language differs from the last applied one,
-        // default(Language) before the first.
+        // and always on the first enable.
         t.text = "x";
         Toggle(t);
         Assert.Equal("x", t.text);
         L.Instance.SetLanguage(Language.Chinese);
         Toggle(t);
         Assert.Equal("你好", t.text);
-        Assert.Equal("", Label(Language.Chinese).text);
+        Assert.Equal("你好", Label(Language.Chinese).text);
     }
 
     static UIAnimationCurveObject Curve(float time, AnimationCurve curve)

@@ -152,7 +152,8 @@ namespace MMLib.UI
 		#endregion
 
 		#region private
-        Language _lastLanguage;
+        // Null until the first load, so a label first enabled under any language loads its text.
+        Language? _lastLanguage;
 
         private void RefreshText()
         {
