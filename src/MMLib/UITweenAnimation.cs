@@ -38,8 +38,13 @@ namespace MMLib
         {
             if (_rect == null)
                 _rect = GetComponent<RectTransform>();
-            // This sets only anchoredPosition, whatever TweenType is.
-            _rect.anchoredPosition = reverse ? To : From;
+            // Sets the value that TweenType drives, as DoTween snaps it before a play.
+            if (TweenType == UITweenType.Scale)
+                transform.localScale = reverse ? new Vector3(To.x, To.y, 1f) : new Vector3(From.x, From.y, 1f);
+            else if (TweenType == UITweenType.Size)
+                _rect.sizeDelta = reverse ? To : From;
+            else
+                _rect.anchoredPosition = reverse ? To : From;
         }
 
         /// <summary>

@@ -173,6 +173,7 @@ public class UiTests : IDisposable
         var a = Tween(ctl.transform, TT.AnchoredPosition, Vector2.zero, new Vector2(10, 0), 0.25f, 1);
         var b = Tween(ctl.transform, TT.AnchoredPosition, Vector2.zero, new Vector2(20, 0), 0.5f, 1);
         var c = Tween(ctl.transform, TT.AnchoredPosition, new Vector2(5, 5), new Vector2(9, 9), 0.25f, 2);
+        var d = Tween(ctl.transform, TT.Scale, Vector2.one, new Vector2(2, 3), 0.25f, 1);
         int done = 0;
         ctl.PlayTweenAnimation(1, false, () => done++);
         Engine.Step(3);
@@ -181,7 +182,7 @@ public class UiTests : IDisposable
         Assert.True(done == 1 && Pos(c) == Vector2.zero);
         ctl.PlayTweenAnimation(1, false, () => done++);
         ctl.ResetPosition(1, true);
-        Assert.True(Pos(a) == new Vector2(10, 0) && Pos(b) == new Vector2(20, 0));
+        Assert.True(Pos(a) == new Vector2(10, 0) && Pos(b) == new Vector2(20, 0) && Pos(d) == Vector2.zero && d.transform.localScale == new Vector3(2, 3, 1));
         Engine.Step(6);
         Assert.Equal(1, done);
         ctl.GroupId = 2; ctl.Reverse = true;
