@@ -238,12 +238,12 @@ public class UiTests : IDisposable
     }
 
     [Fact]
-    public void LoopScroll_GridSizesByCellHeightAndAnotherConstraintOnlyLogs()
+    public void LoopScroll_GridSizesByCellWidthAndAnotherConstraintOnlyLogs()
     {
         LoopHorizontalScrollRect s = null;
         string log = Capture(() => s = Scroll(GridLayoutGroup.Constraint.Flexible));
         Assert.Contains("Error: [LoopHorizontalScrollRect] unsupported GridLayoutGroup constraint", log);
-        Assert.Equal(new[] { 2, 150 }, new[] { s.content.childCount, (int)s.content.GetChild(1).localPosition.x });
+        Assert.Equal(new[] { 8, 40 }, new[] { s.content.childCount, (int)s.content.GetChild(1).localPosition.x });
     }
 
     static GameObject Child(GameObject parent, string name) { var go = new GameObject(name); go.transform.SetParent(parent.transform, false); return go; }

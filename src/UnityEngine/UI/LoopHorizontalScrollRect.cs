@@ -20,7 +20,7 @@ namespace UnityEngine.UI
             float size = contentSpacing;
             if (m_GridLayout != null)
             {
-                size += m_GridLayout.cellSize.y;
+                size += m_GridLayout.cellSize.x;
             }
             else if (index < dataSource.Length)
             {
