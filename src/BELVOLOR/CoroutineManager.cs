@@ -52,6 +52,7 @@ namespace BELVOLOR
         protected YieldInstruction m_WaitForEndOfFrame;
 
         protected List<CorSecondsEntity> m_SecondsCoroutineList;
+        protected IEnumerator m_EndFrameRoutine;
 
         protected bool m_bInitialized = false;
         public void Initialize()
@@ -68,18 +69,19 @@ namespace BELVOLOR
 
             m_SecondsCoroutineList = new List<CorSecondsEntity>(10);
 
-            CoroutineBehaviour.Instance.StartCoroutine(ProcessCoroutineEndFrame());
+            m_EndFrameRoutine = ProcessCoroutineEndFrame();
+            CoroutineBehaviour.Instance.StartCoroutine(m_EndFrameRoutine);
         }
 
         public void Terminate()
         {
-            // The loop in ProcessCoroutineEndFrame ends when it next checks this flag.
+            // The loop in ProcessCoroutineEndFrame is stopped below by the enumerator it runs as.
             m_bInitialized = false;
 
             m_EndFrameCoroutineList.Clear();
             m_SecondsCoroutineList.Clear();
 
-            CoroutineBehaviour.Instance.StopCoroutine(ProcessCoroutineEndFrame());
+            CoroutineBehaviour.Instance.StopCoroutine(m_EndFrameRoutine);
         }
 
         public void InvokeEndFrame(Action callback)
