@@ -20,7 +20,7 @@ namespace MMLib
             sb.Append("[");
             for (int i = 0; i < objList.Count; i++)
             {
-                sb.Append(Serialize(objList[i]));
+                sb.Append(Serialize(objList[i], prettyPrint));
                 if (i != objList.Count - 1)
                 {
                     sb.Append(",");
