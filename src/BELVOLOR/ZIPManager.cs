@@ -51,7 +51,21 @@ namespace BELVOLOR {
                 }
 
                 int _nIndex = 0;
-                while ((_entry = _zipInputStream.GetNextEntry()) != null) {
+                while (true) {
+                    // A corrupt or non-zip stream throws here; it ends the unzip with false.
+                    try {
+                        _entry = _zipInputStream.GetNextEntry();
+                    }
+                    catch (System.Exception _ex) {
+                        MMLogger.LogError("[ZipUtility.UnzipFile]: " + _ex);
+                        if (_unzipCallback != null) {
+                            _unzipCallback.OnFinishedUnzip(false);
+                        }
+                        yield break;
+                    }
+                    if (_entry == null) {
+                        break;
+                    }
                     if (_unzipCallback != null) {
                         // The index counts every entry, including skipped, rejected and directory
                         // entries, so it can run ahead of the files written.
@@ -78,6 +92,8 @@ namespace BELVOLOR {
                     }
 
                     try {
+                        // Archives need not hold folder entries, so the file's folder is made here.
+                        Directory.CreateDirectory(Path.GetDirectoryName(_filePathName));
                         // File.Create overwrites a file already at this path.
                         using (FileStream _fileStream = File.Create(_filePathName)) {
                             byte[] _dataBuffers = new byte[1024];
@@ -177,7 +193,20 @@ namespace BELVOLOR {
                     _zipInputStream.Password = _password;
                 }
 
-                while ((_entry = _zipInputStream.GetNextEntry()) != null) {
+                while (true) {
+                    try {
+                        _entry = _zipInputStream.GetNextEntry();
+                    }
+                    catch (System.Exception _ex) {
+                        MMLogger.LogError("[ZipUtility.UnzipFile]: " + _ex);
+                        if (_unzipCallback != null) {
+                            _unzipCallback.OnFinishedUnzip(false);
+                        }
+                        return false;
+                    }
+                    if (_entry == null) {
+                        break;
+                    }
                     if (string.IsNullOrEmpty(_entry.Name)) {
                         continue;
                     }
@@ -195,6 +224,7 @@ namespace BELVOLOR {
                     }
 
                     try {
+                        Directory.CreateDirectory(Path.GetDirectoryName(_filePathName));
                         using (FileStream _fileStream = File.Create(_filePathName)) {
                             byte[] _dataBuffers = new byte[1024];
                             while (true) {
@@ -248,8 +278,10 @@ namespace BELVOLOR {
         /// </summary>
         private bool ZipDirectory(string _path, string _parentRelPath, ZipOutputStream _zipOutputStream, IZipCallback _zipCallback = null) {
             ZipEntry _entry = null;
+            // Entry names join with '/' whatever the platform separator is, as ZipFile's do.
+            string _relPath = string.IsNullOrEmpty(_parentRelPath) ? Path.GetFileName(_path) : _parentRelPath + '/' + Path.GetFileName(_path);
             try {
-                string _pParentPath = Path.Combine(_parentRelPath, Path.GetFileName(_path) + '/');
+                string _pParentPath = _relPath + '/';
                 _entry = new ZipEntry(_pParentPath);
                 _entry.DateTime = System.DateTime.Now;
                 _entry.Size = 0L;
@@ -265,9 +297,10 @@ namespace BELVOLOR {
                 string[] _files = Directory.GetFiles(_path);
                 for(int i = 0; i < _files.Length; ++i) {
                     var _file = _files[i];
-                    // A failed file inside the directory is logged by ZipFile, but its result is
-                    // not checked here.
-                    ZipFile(_file, Path.Combine(_parentRelPath, Path.GetFileName(_path)), _zipOutputStream, _zipCallback);
+                    // A failed file inside the directory is logged by ZipFile and fails the directory.
+                    if (!ZipFile(_file, _relPath, _zipOutputStream, _zipCallback)) {
+                        return false;
+                    }
                 }
             }
             catch (System.Exception _ex) {
@@ -279,7 +312,7 @@ namespace BELVOLOR {
             string[] _directories = Directory.GetDirectories(_path);
             for (int i = 0; i < _directories.Length; ++i) {
                 var _directory = _directories[i];
-                if(!ZipDirectory(_directory,  Path.Combine(_parentRelPath, Path.GetFileName(_path)), _zipOutputStream, _zipCallback)) {
+                if(!ZipDirectory(_directory,  _relPath, _zipOutputStream, _zipCallback)) {
                     return false;
                 }
             }
@@ -330,31 +363,36 @@ namespace BELVOLOR {
             if (!string.IsNullOrEmpty(_password)) {
                 _zipOutputStream.Password = _password;
             }
-            for (int i = 0; i < _fileOrDirectoryArray.Length; ++i) {
-                bool bRes = false;
+            // The stream is closed on every way out, a failure or an exception included.
+            try {
+                for (int i = 0; i < _fileOrDirectoryArray.Length; ++i) {
+                    bool bRes = false;
 
-                string path = _fileOrDirectoryArray[i];
-                // Paths that are neither a directory nor a file leave bRes false and fail the
-                // whole zip.
-                if (Directory.Exists(path)) {
-                    bRes = ZipDirectory(path, string.Empty, _zipOutputStream, _zipCallback);
-                }
-                else if (File.Exists(path)) {
-                    bRes = ZipFile(path, string.Empty, _zipOutputStream, _zipCallback);
-                }
-
-                // On failure the output stream is left unfinished and not closed.
-                if (!bRes) {
-                    if (_zipCallback != null) {
-                        _zipCallback.OnFinished(false);
+                    string path = _fileOrDirectoryArray[i];
+                    // Paths that are neither a directory nor a file leave bRes false and fail the
+                    // whole zip.
+                    if (Directory.Exists(path)) {
+                        bRes = ZipDirectory(path, string.Empty, _zipOutputStream, _zipCallback);
                     }
-                    return false;
+                    else if (File.Exists(path)) {
+                        bRes = ZipFile(path, string.Empty, _zipOutputStream, _zipCallback);
+                    }
+
+                    // On failure the archive keeps the entries written so far; finally closes it.
+                    if (!bRes) {
+                        if (_zipCallback != null) {
+                            _zipCallback.OnFinished(false);
+                        }
+                        return false;
+                    }
                 }
+
+
+                _zipOutputStream.Finish();
             }
-
-
-            _zipOutputStream.Finish();
-            _zipOutputStream.Close();
+            finally {
+                _zipOutputStream.Close();
+            }
 
             if (_zipCallback != null) {
                 _zipCallback.OnFinished(true);
@@ -423,14 +461,13 @@ namespace BELVOLOR {
         /// 获得压缩包内的文件总数
         /// </summary>
         public static int FileInZipCount(string strFilePath) {
-            // Opens with OpenOrCreate, so a missing path creates an empty file; a non-zip file
-            // throws, and the method returns 0.
+            // Opens read-only; a missing or non-zip file throws, and the method returns 0.
             ZipEntry _entry = null;
             FileStream _fs = null;
             ZipFile _zipFile = null;
 
             try {
-                _fs = new FileStream(strFilePath, FileMode.OpenOrCreate);
+                _fs = new FileStream(strFilePath, FileMode.Open, FileAccess.Read);
                 _zipFile = new ZipFile(_fs);
 
                 // Count includes directory entries, not only files.

@@ -345,6 +345,7 @@ public class PackageTests : IDisposable
         Assert.True(Zip.Zip(new[] { dir + "/a.txt" }, m_Root + "/store.zip", 0));
         Assert.True(new FileInfo(m_Root + "/files.zip").Length < new FileInfo(m_Root + "/store.zip").Length);
         Assert.False(Zip.Zip(new[] { dir + "/missing" }, m_Root + "/bad.zip"));
+        Assert.Empty(Names(m_Root + "/bad.zip"));
 
         Assert.True(Zip.Zip(dir, m_Root + "/secret.zip", false, 6, "pw"));
         Assert.False(Zip.UnzipFile(m_Root + "/secret.zip", m_Root + "/nopw"));
@@ -360,9 +361,10 @@ public class PackageTests : IDisposable
     [Fact]
     public void UnzipFile_FromStream_SkipsEntriesLeavingTheFolder_AndCounts()
     {
+        Write(m_Root + "/plain.txt", "no zip");
         using (var zip = new ZipOutputStream(File.Create(m_Root + "/evil.zip")))
         {
-            foreach (string name in new[] { "../evil.txt", "ok/../../x.txt", "dir/", "dir/good.txt" })
+            foreach (string name in new[] { "../evil.txt", "ok/../../x.txt", "dir/", "dir/good.txt", "no/dir/entry.txt" })
             {
                 zip.PutNextEntry(new ZipEntry(name));
                 byte[] b = Encoding.UTF8.GetBytes(name);
@@ -376,11 +378,20 @@ public class PackageTests : IDisposable
         }
         Assert.Equal("dir/good.txt", File.ReadAllText(m_Root + "/out/in/dir/good.txt"));
         Assert.False(File.Exists(m_Root + "/out/evil.txt") || File.Exists(m_Root + "/out/x.txt"));
-        Assert.Equal(new[] { "dir/good.txt" }, cb.Post);
+        Assert.Equal("no/dir/entry.txt", File.ReadAllText(m_Root + "/out/in/no/dir/entry.txt"));
+        Assert.Equal(new[] { "dir/good.txt", "no/dir/entry.txt" }, cb.Post);
         Assert.Equal(new[] { true }, cb.Finished);
 
-        Assert.Equal(4, ZIPManager.FileInZipCount(m_Root + "/evil.zip"));
-        Write(m_Root + "/plain.txt", "no zip");
+        // The same archive unzipped a frame per entry; a file that is no zip ends in one false.
+        var async = new Unzip();
+        Zip.UnzipFileAsync(m_Root + "/evil.zip", m_Root + "/async", null, async);
+        Zip.UnzipFileAsync(m_Root + "/plain.txt", m_Root + "/async", null, cb);
+        Engine.Step(6);
+        Assert.Equal("no/dir/entry.txt", File.ReadAllText(m_Root + "/async/no/dir/entry.txt"));
+        Assert.Equal(new[] { true }, async.Finished);
+        Assert.Equal(new[] { true, false }, cb.Finished);
+
+        Assert.Equal(5, ZIPManager.FileInZipCount(m_Root + "/evil.zip"));
         Assert.Equal(0, ZIPManager.FileInZipCount(m_Root + "/plain.txt"));
     }
 
