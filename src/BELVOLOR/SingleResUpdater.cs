@@ -145,6 +145,11 @@ namespace BELVOLOR
 		/// </summary>
 		private void FinishLoadServerManifest(BestHTTP.HTTPRequest originalRequest, BestHTTP.HTTPResponse response)
 		{
+            // After Terminate an aborted request neither retries nor finishes.
+            if (!m_bEnable)
+            {
+                return;
+            }
 			if( response == null || !response.IsSuccess ) {
                 MMLogger.LogError("download server manifest fail : tring again: " + (response != null ? response.Message : "unknown"));
 				if (_failCount <= 3)
@@ -353,6 +358,7 @@ namespace BELVOLOR
 
 				return;
             }
+            _failCount = 0;
             m_nAlreadyDownloadSize += (UInt32)serverEntity.FileSize;
             MMLogger.Log("download res " + serverEntity.FileName + " finished");
 
@@ -406,6 +412,12 @@ namespace BELVOLOR
         private void RefreshLocalUpdateManifest(UpdateFileEntity serverEntity)
         {
             UpdateFileEntity localEntity = null;
+            // A missing or empty local manifest starts a new one from the files downloaded.
+            if (m_LocalUpdateManifest == null)
+            {
+                m_LocalUpdateManifest = new UpdaterManifest();
+                m_LocalUpdateManifest.Files = new List<UpdateFileEntity>();
+            }
             if (!m_LocalUpdaterManifestDict.TryGetValue(serverEntity.FileName, out localEntity) || localEntity == null)
             {
                 localEntity = new UpdateFileEntity();

@@ -304,6 +304,18 @@ public class PackageTests : IDisposable
         Assert.Equal("1.0.1", local.Version);
         Assert.Equal(2, local.TotalFileCount);
         Assert.Equal(9L, local.TotalFileSize);
+
+        // An empty local manifest: every server file is fetched again and the manifest rebuilt.
+        File.WriteAllText(Dl + "/UpdaterManifest.json", "");
+        done.Clear();
+        m_Events.Clear();
+        up = new SingleResUpdater(m_Server.Url, (ok, has) => done.Add(ok + " " + has));
+        Assert.True(Run(() => Has(UpdateStatus.HAVE_UPDATE)));
+        up.StartUpdating();
+        Assert.True(Run(() => done.Count > 0));
+        Assert.Equal(new[] { "True True" }, done);
+        Assert.Equal(2, m_Server.Count("/Bundles/b.bundle"));
+        Assert.Equal(9L, JsonHelper.Deserialize<UpdaterManifest>(File.ReadAllText(Dl + "/UpdaterManifest.json")).TotalFileSize);
     }
 
     static ZIPManager Zip { get { return ZIPManager.Instance; } }
