@@ -240,9 +240,9 @@ namespace BELVOLOR
             MMLogger.Log("start download expension res: " + url);
             m_CurDownloadRequest = new HTTPRequest(new System.Uri(url));
             m_CurDownloadRequest.MethodType = HTTPMethods.Get;
-            // BestHTTP Timeout covers the whole request. Eight seconds is a low limit for a large
-            // package, and a timeout lands in the retry path.
-            m_CurDownloadRequest.Timeout = new System.TimeSpan(0, 0, 8);
+            // BestHTTP Timeout covers the whole request, so it allows a large package an hour to
+            // arrive; a server that does not answer still fails after the eight-second ConnectTimeout.
+            m_CurDownloadRequest.Timeout = new System.TimeSpan(1, 0, 0);
             m_CurDownloadRequest.ConnectTimeout = new System.TimeSpan(0, 0, 8);
 
             // Streaming with 4 KB fragments keeps memory flat. The data is written to disk in the
@@ -338,9 +338,9 @@ namespace BELVOLOR
             // Finished?
             if (response.IsStreamingFinished)
             {
-                // Compares the file length with the request's DownloadLength. After a resume, the
-                // file also holds the earlier bytes.
-                if (m_PackageResTempStream.Length >= originalRequest.DownloadLength)
+                // Compares the bytes this request wrote with its DownloadLength. After a resume, the
+                // file also holds the earlier bytes, so they are left out.
+                if (m_PackageResTempStream.Length - (this.m_DownloadType == EDownloadType.Resume ? this.m_TempFilePosition : 0L) >= originalRequest.DownloadLength)
                 {
                     MMLogger.Log("download success");
                     OnDownloadPackageResFinish(originalRequest, response);

@@ -254,6 +254,14 @@ public class PackageTests : IDisposable
         }
         Assert.Empty(m_Done);
         Assert.Equal(new[] { UpdateStatus.HAVE_UPDATE }, Statuses());
+
+        // A resumed download whose stream ends early fails and keeps what it got for the next resume.
+        File.WriteAllBytes(Dl + "/pkg.zip.tmp", File.ReadAllBytes(Srv + PkgPath).Take(5000).ToArray());
+        m_Server.Cut(PkgPath, 12000);
+        Updater().StartUpdating();
+        Assert.True(Run(() => m_Done.Count > 0));
+        Assert.Equal(new[] { false }, m_Done);
+        Assert.Equal(17000, new FileInfo(Dl + "/pkg.zip.tmp").Length);
     }
 
     [Fact]

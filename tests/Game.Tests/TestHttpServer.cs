@@ -1,5 +1,5 @@
 // Test helper: a static file server on 127.0.0.1 (free port) over HttpListener; honours "Range: bytes=n-" with 206,
-// can answer 500 to the first K requests of a path, or refuse every connection (nothing listens on its port).
+// can answer 500 to the first K requests of a path, cut a path's next body short, or refuse every connection (nothing listens on its port).
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -12,6 +12,7 @@ public sealed class TestHttpServer : IDisposable
     readonly HttpListener m_Listener = new HttpListener();
     readonly string m_Root;
     readonly ConcurrentDictionary<string, int> m_FailFirst = new ConcurrentDictionary<string, int>();
+    readonly ConcurrentDictionary<string, int> m_Cut = new ConcurrentDictionary<string, int>();
     public readonly ConcurrentDictionary<string, int> Requests = new ConcurrentDictionary<string, int>();
     public readonly string Url;
 
@@ -33,6 +34,9 @@ public sealed class TestHttpServer : IDisposable
 
     // "/a/b.json" answers 500 to its next k requests.
     public void FailFirst(string path, int k) { m_FailFirst[path] = k; }
+
+    // "/a/b.zip" sends only n body bytes of its next answer, then drops the connection.
+    public void Cut(string path, int n) { m_Cut[path] = n; }
 
     public int Count(string path) { int n; return Requests.TryGetValue(path, out n) ? n : 0; }
 
@@ -66,7 +70,14 @@ public sealed class TestHttpServer : IDisposable
                     c.Response.AddHeader("Content-Range", "bytes " + from + "-" + (data.Length - 1) + "/" + data.Length);
                 }
                 c.Response.ContentLength64 = data.Length - from;
-                try { c.Response.OutputStream.Write(data, from, data.Length - from); } catch (Exception) { }
+                int cut;
+                bool cutting = m_Cut.TryRemove(path, out cut);
+                try { c.Response.OutputStream.Write(data, from, cutting ? cut : data.Length - from); } catch (Exception) { }
+                if (cutting)
+                {
+                    c.Response.Abort();
+                    continue;
+                }
             }
             try { c.Response.Close(); } catch (Exception) { }
         }
