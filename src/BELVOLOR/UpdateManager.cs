@@ -322,7 +322,7 @@ namespace BELVOLOR
                 m_LocalResSetting = null;
             }
 
-            if (m_LocalResSetting != null)//成功
+            if (m_LocalResSetting != null && m_ServerResSetting != null)//成功
             {
                 // 显示本地版本号
                 EventArgs.Status = UpdateStatus.GET_CUR_VERSION;
@@ -365,7 +365,7 @@ namespace BELVOLOR
                         MMLogger.Log("保存本地资源配置");
                     }
                 }
-                m_bModifyResSetting = true;
+                m_bModifyResSetting = false;
             }
         }
 
@@ -611,11 +611,12 @@ namespace BELVOLOR
         {
             string[] v1 = lhs.Split('.');
             string[] v2 = rhs.Split('.');
-            int minLen = v1.Length < v2.Length ? v1.Length : v2.Length;
-            for (var i = 0; i < minLen; i++)
+            // A missing part counts as 0, so "1.2" < "1.2.1" and "1.2" == "1.2.0".
+            int maxLen = v1.Length > v2.Length ? v1.Length : v2.Length;
+            for (var i = 0; i < maxLen; i++)
             {
-                int v1Val = int.Parse(v1[i]);
-                int v2Val = int.Parse(v2[i]);
+                int v1Val = i < v1.Length ? int.Parse(v1[i]) : 0;
+                int v2Val = i < v2.Length ? int.Parse(v2[i]) : 0;
                 if (v1Val > v2Val)
                 {
                     return 1;
