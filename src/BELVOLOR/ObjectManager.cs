@@ -253,14 +253,6 @@ namespace BELVOLOR
             {
                 ResourceObject resourceObject = resourceList[0];
                 resourceList.RemoveAt(0);
-                // A copy destroyed while pooled (with its old parent) is let go and the next one
-                // is tried.
-                if (resourceObject.CloneObject == null)
-                {
-                    resourceObject.Unload();
-                    m_ResourceObjectClassPool.Recycle(resourceObject);
-                    return GetResourceObjectFromRecyclePool(strPath);
-                }
                 resourceObject.IsPooled = false;
 
                 if (resourceObject.CloneObject != null)
@@ -270,6 +262,14 @@ namespace BELVOLOR
                     {
                         resourceObject.CloneObject.SetActive(true);
                     }
+                }
+                else
+                {
+                    // A copy destroyed while pooled (with its old parent) is let go and the next
+                    // one is tried.
+                    resourceObject.Unload();
+                    m_ResourceObjectClassPool.Recycle(resourceObject);
+                    return GetResourceObjectFromRecyclePool(strPath);
                 }
                 return resourceObject;
             }

@@ -41,6 +41,25 @@ namespace BELVOLOR {
         }
 
         /// <summary>
+        /// Reads the next entry. A corrupt or non-zip stream throws here: that is logged, the unzip
+        /// ends with one OnFinishedUnzip(false) and false is returned.
+        /// </summary>
+        private static bool TryGetNextEntry(ZipInputStream _zipInputStream, IUnzipCallback _unzipCallback, out ZipEntry _entry) {
+            try {
+                _entry = _zipInputStream.GetNextEntry();
+                return true;
+            }
+            catch (System.Exception _ex) {
+                MMLogger.LogError("[ZipUtility.UnzipFile]: " + _ex);
+                if (_unzipCallback != null) {
+                    _unzipCallback.OnFinishedUnzip(false);
+                }
+                _entry = null;
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Unzips a stream, yielding after each file entry so large archives do not stall a frame.
         /// </summary>
         public IEnumerator CoroutineAsyncUnzipFile(Stream _inputStream, string _outputPath, string _password = null, IUnzipCallback _unzipCallback = null) {
@@ -52,15 +71,7 @@ namespace BELVOLOR {
 
                 int _nIndex = 0;
                 while (true) {
-                    // A corrupt or non-zip stream throws here; it ends the unzip with false.
-                    try {
-                        _entry = _zipInputStream.GetNextEntry();
-                    }
-                    catch (System.Exception _ex) {
-                        MMLogger.LogError("[ZipUtility.UnzipFile]: " + _ex);
-                        if (_unzipCallback != null) {
-                            _unzipCallback.OnFinishedUnzip(false);
-                        }
+                    if (!TryGetNextEntry(_zipInputStream, _unzipCallback, out _entry)) {
                         yield break;
                     }
                     if (_entry == null) {
@@ -194,14 +205,7 @@ namespace BELVOLOR {
                 }
 
                 while (true) {
-                    try {
-                        _entry = _zipInputStream.GetNextEntry();
-                    }
-                    catch (System.Exception _ex) {
-                        MMLogger.LogError("[ZipUtility.UnzipFile]: " + _ex);
-                        if (_unzipCallback != null) {
-                            _unzipCallback.OnFinishedUnzip(false);
-                        }
+                    if (!TryGetNextEntry(_zipInputStream, _unzipCallback, out _entry)) {
                         return false;
                     }
                     if (_entry == null) {
