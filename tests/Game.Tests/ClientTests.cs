@@ -1,4 +1,4 @@
-// Tests for issue 4 [client]: GameMainUnity booting, UpdateManager over BestHTTP against a TestHttpServer on 127.0.0.1,
+// Tests of the client: GameMainUnity booting, UpdateManager over BestHTTP against a TestHttpServer on 127.0.0.1,
 // the update popup, the hand-over to the hot-update stand-in (Assets/Resources/HotUpdate.bytes, which prints each call),
 // keys, pause/resume and quit.
 using System;

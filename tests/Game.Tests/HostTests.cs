@@ -17,7 +17,7 @@ using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// The scene scripts of issue 3 as the host program runs them: components on GameObjects, frames stepped.
+// The scene scripts as the host program runs them: components on GameObjects, frames stepped.
 public class HostTests : IDisposable
 {
     readonly string m_OldPlatform = Environment.GetEnvironmentVariable("UNITY_PLATFORM");

@@ -1,4 +1,4 @@
-// Tests for issue 8 [hot-update]: ReflectionManager, ILManager, SandboxGameDriver, BattleServerEntry, MonoActorDebuger over the
+// Tests of the hot-update hosts: ReflectionManager, ILManager, SandboxGameDriver, BattleServerEntry, MonoActorDebuger over the
 // hot-update stand-in (Assets/Resources/HotUpdate.bytes, which prints each call), and the five adaptors over script types of
 // this assembly loaded into ILManager's domain.
 using System;

@@ -1,4 +1,4 @@
-// Tests for issue 7 [network]: NetworkSystem (one TCP link) and NetworkManager (login, game and verify links, forced wait), each peer a TcpListener on 127.0.0.1.
+// Tests of the network: NetworkSystem (one TCP link) and NetworkManager (login, game and verify links, forced wait), each peer a TcpListener on 127.0.0.1.
 using System;
 using System.Collections.Generic;
 using System.IO;
