@@ -92,17 +92,15 @@ namespace BELVOLOR
         protected void LoadGridData(string strGridDataPath)
         {
             MMLib.MMLogger.Log("加载导航数据: " + strGridDataPath);
-            byte[] byteData = null;
             TextAsset asset = ResourceManager.Instance.LoadConfig(strGridDataPath);
             if (asset == null)
             {
                 return;
             }
-            byteData = asset.bytes;
             // The asset layout is: float cell size, int width, int height, then width*height
             // records of one flag byte and one float height each, stored row by row along z with x
             // varying fastest.
-            MemoryStream stream = new MemoryStream(byteData);
+            MemoryStream stream = new MemoryStream(asset.bytes);
             BinaryReader reader = new BinaryReader(stream);
             m_fGridSize = reader.ReadSingle();
             m_nGridWidthCount = reader.ReadInt32();
@@ -582,7 +580,7 @@ namespace BELVOLOR
                 int nFindDist = 0;
                 for (int j = nMinY; j <= nMaxY; j++)
                 {
-                    for (int k = (int)(nMinX); k <= (int)(nMaxX); k++)
+                    for (int k = nMinX; k <= nMaxX; k++)
                     {
                         if (k < 0 || k >= m_nGridWidthCount)
                         {
@@ -654,8 +652,7 @@ namespace BELVOLOR
                 path.PathList.Add(targetPosition);
                 return true;
             }
-            bool bValue= FindAStarPath(sourcePosition, targetPosition, path,areaMask);
-            return bValue;
+            return FindAStarPath(sourcePosition, targetPosition, path,areaMask);
         }
         /// <summary>
         /// 找到A星路径
@@ -701,8 +698,8 @@ namespace BELVOLOR
             //上一个开放列表的索引
             int nAStarLastValidOpenListIndex = 0;
             int nAStarTemporyID = 0;
-            int nCurrentHcost = 0;
-            int nNonDiagonalCost = 0;
+            int nTempGcost = 0;
+            int nAddedGcost = 0;
             //格子可以遍历的状态
             GridState nGridTraversableState = GridState.Blocked;
             NavPathStatus nCalculatePathStatus = NavPathStatus.PathInvalid;
@@ -853,7 +850,7 @@ namespace BELVOLOR
                                     // result after the loop.
                                     if(IsTraversable(i, j, nAreaMask) || (i == nTargetX && j == nTargetZ))
                                     {
-                                        nGridTraversableState = GridState.Blocked;
+                                        nGridTraversableState = GridState.Traversable;
 
                                         //If the diagonal is blocked, it is treated as non traversable.
                                         if (i == nParentX - 1)
@@ -861,12 +858,12 @@ namespace BELVOLOR
                                             if (j == nParentZ - 1)
                                             {
                                                 if (!IsTraversable(nParentX - 1, nParentZ, nAreaMask) || !IsTraversable(nParentX, nParentZ - 1, nAreaMask))
-                                                    nGridTraversableState = GridState.Traversable;
+                                                    nGridTraversableState = GridState.Blocked;
                                             }
                                             else if (j == nParentZ + 1)
                                             {
                                                 if (!IsTraversable(nParentX - 1, nParentZ, nAreaMask) || !IsTraversable(nParentX, nParentZ + 1, nAreaMask))
-                                                    nGridTraversableState = GridState.Traversable;
+                                                    nGridTraversableState = GridState.Blocked;
                                             }
                                         }
                                         else if (i == nParentX + 1)
@@ -874,17 +871,17 @@ namespace BELVOLOR
                                             if (j == nParentZ - 1)
                                             {
                                                 if (!IsTraversable(nParentX + 1, nParentZ, nAreaMask) || !IsTraversable(nParentX, nParentZ - 1, nAreaMask))
-                                                    nGridTraversableState = GridState.Traversable;
+                                                    nGridTraversableState = GridState.Blocked;
                                             }
                                             else if (j == nParentZ + 1)
                                             {
                                                 if (!IsTraversable(nParentX + 1, nParentZ, nAreaMask) || !IsTraversable(nParentX, nParentZ + 1, nAreaMask))
-                                                    nGridTraversableState = GridState.Traversable;
+                                                    nGridTraversableState = GridState.Blocked;
                                             }
                                         }
 
                                         // If the diagonal is not cut
-                                        if (nGridTraversableState == GridState.Blocked)
+                                        if (nGridTraversableState == GridState.Traversable)
                                         {
                                             if (m_nWhichList[i, j] != m_nOnOpenListIndex) // if not already on the open list
                                             {
@@ -905,11 +902,11 @@ namespace BELVOLOR
 
                                                 // Horizontal or vertical neighbor cost 10
                                                 if (UnityEngine.Mathf.Abs(i - nParentX) == 1 && UnityEngine.Mathf.Abs(j - nParentZ) == 1)
-                                                    nNonDiagonalCost = 14;
+                                                    nAddedGcost = 14;
                                                 else
-                                                    nNonDiagonalCost = 10;
+                                                    nAddedGcost = 10;
 
-                                                m_nGcost[i, j] = m_nGcost[nParentX, nParentZ] + nNonDiagonalCost;
+                                                m_nGcost[i, j] = m_nGcost[nParentX, nParentZ] + nAddedGcost;
                                                 //rough heuristic value
                                                 m_nHcost[m_nOpenList[nLocationOnOpenListID]] = 10 * (UnityEngine.Mathf.Abs(i - nTargetX) + UnityEngine.Mathf.Abs(j - nTargetZ));
 
@@ -942,23 +939,22 @@ namespace BELVOLOR
                                             {
                                                 //figure out current G cost
                                                 if (UnityEngine.Mathf.Abs(i - nParentX) == 1 && UnityEngine.Mathf.Abs(j - nParentZ) == 1)
-                                                    nNonDiagonalCost = 14;
+                                                    nAddedGcost = 14;
                                                 else
-                                                    nNonDiagonalCost = 10;
+                                                    nAddedGcost = 10;
 
-                                                // Despite its name, this holds the candidate G cost
-                                                // through this parent, not an H value.
-                                                nCurrentHcost = m_nGcost[nParentX, nParentZ] + nNonDiagonalCost;
+                                                // The candidate G cost through this parent.
+                                                nTempGcost = m_nGcost[nParentX, nParentZ] + nAddedGcost;
 
                                                 //compare G cost with current G cost
-                                                if (nCurrentHcost < m_nGcost[i, j])  
+                                                if (nTempGcost < m_nGcost[i, j])  
                                                 {
                                                     //remember this new path for block/node ., this is better
                                                     m_nParentX[i, j] = nParentX;
                                                     m_nParentY[i, j] = nParentZ;
 
                                                     //update G cost
-                                                    m_nGcost[i, j] = nCurrentHcost;
+                                                    m_nGcost[i, j] = nTempGcost;
 
                                                     //Find the id number of the block we are examining to update
                                                     for (int LoopEqualValue = 1; LoopEqualValue <= nAStarLastValidOpenListIndex; LoopEqualValue++)
@@ -1425,15 +1421,14 @@ namespace BELVOLOR
             {
                 return false;
             }
-            Vector3 currPos = attackerPosition;
             // Picks the candidate closest to the attacker in XZ. On ties the earlier candidate
             // wins, meaning lower row first, then lower column.
             attackerDesirePos = m_CacheWalkablePosition[0];
-            float fTempDistance = NavPathUtility.XZDistance(currPos, attackerDesirePos);
+            float fTempDistance = NavPathUtility.XZDistance(attackerPosition, attackerDesirePos);
             for (int i = 1; i < count; i++)
             {
                 Vector3 pos = m_CacheWalkablePosition[i];
-                var tempDist = NavPathUtility.XZDistance(pos, currPos);
+                var tempDist = NavPathUtility.XZDistance(pos, attackerPosition);
                 if (tempDist < fTempDistance)
                 {
                     attackerDesirePos = pos;
