@@ -285,8 +285,8 @@ namespace BELVOLOR {
             // Entry names join with '/' whatever the platform separator is, as ZipFile's do.
             string _relPath = string.IsNullOrEmpty(_parentRelPath) ? Path.GetFileName(_path) : _parentRelPath + '/' + Path.GetFileName(_path);
             try {
-                string _pParentPath = _relPath + '/';
-                _entry = new ZipEntry(_pParentPath);
+                string _entryName = _relPath + '/';
+                _entry = new ZipEntry(_entryName);
                 _entry.DateTime = System.DateTime.Now;
                 _entry.Size = 0L;
 
@@ -414,15 +414,15 @@ namespace BELVOLOR {
             ZipEntry _entry = null;
             FileStream _fileStream = null;
             try {
-                string _parentPath = string.Empty;
+                string _entryName = string.Empty;
                 if (string.IsNullOrEmpty(_parentRelPath)) {
-                    _parentPath = Path.GetFileName(_filePathName);
+                    _entryName = Path.GetFileName(_filePathName);
                 }
                 else {
-                    _parentPath = _parentRelPath + '/' + Path.GetFileName(_filePathName);
+                    _entryName = _parentRelPath + '/' + Path.GetFileName(_filePathName);
                 }
 
-                _entry = new ZipEntry(_parentPath);
+                _entry = new ZipEntry(_entryName);
                 _entry.DateTime = System.DateTime.Now;
 
                 // OnPreZip returning false skips this file but still counts as success.
@@ -466,7 +466,6 @@ namespace BELVOLOR {
         /// </summary>
         public static int FileInZipCount(string strFilePath) {
             // Opens read-only; a missing or non-zip file throws, and the method returns 0.
-            ZipEntry _entry = null;
             FileStream _fs = null;
             ZipFile _zipFile = null;
 
@@ -475,9 +474,7 @@ namespace BELVOLOR {
                 _zipFile = new ZipFile(_fs);
 
                 // Count includes directory entries, not only files.
-                long _nCount = _zipFile.Count;
-
-                return System.Convert.ToInt32(_nCount);
+                return System.Convert.ToInt32(_zipFile.Count);
             }
             catch (System.Exception) {
                 MMLogger.LogError("获取压缩包内资源数量出错");
@@ -493,10 +490,6 @@ namespace BELVOLOR {
 
                 if (_fs != null) {
                     _fs.Close();
-                }
-
-                if (_entry != null) {
-                    _entry = null;
                 }
 
             }
