@@ -49,10 +49,10 @@ public class AssetBundleManager : MMSingleton<AssetBundleManager>
         {
             return;
         }
-        var perator = m_LoadedBundleItemDict.GetEnumerator();
-        while (perator.MoveNext())
+        var enumerator = m_LoadedBundleItemDict.GetEnumerator();
+        while (enumerator.MoveNext())
         {
-            var pair = perator.Current;
+            var pair = enumerator.Current;
             var Item = pair.Value;
             if (Item.Bundle != null)
             {
@@ -103,10 +103,10 @@ public class AssetBundleManager : MMSingleton<AssetBundleManager>
         {
             return;
         }
-        var perator = m_LoadedBundleItemDict.GetEnumerator();
-        while (perator.MoveNext())
+        var enumerator = m_LoadedBundleItemDict.GetEnumerator();
+        while (enumerator.MoveNext())
         {
-            var pair = perator.Current;
+            var pair = enumerator.Current;
             var Item = pair.Value;
             if (Item.Bundle != null)
             {
@@ -223,9 +223,9 @@ public class AssetBundleManager : MMSingleton<AssetBundleManager>
 
     private void ParseAssetBundleConfig(ABConfig config)
     {
-        for (int i = config.ABConfigList.Count, j = 0; j < i; ++j)
+        for (int i = 0, iCnt = config.ABConfigList.Count; i < iCnt; ++i)
         {
-            ABConfigEntity abConfig = config.ABConfigList[j];
+            ABConfigEntity abConfig = config.ABConfigList[i];
             // For duplicate asset paths, the first entry wins and later ones are skipped.
             if (!m_AssetBundleConfigDictionary.ContainsKey(abConfig.strAssetPath))
             {

@@ -299,8 +299,7 @@ public class ResourceManager : MMSingleton<ResourceManager>
                     AsyncLoadResItem asyncLoadResItem = loadingResItemList[0];
                     loadingResItemList.RemoveAt(0);
 
-                    ResourceItem resourceItem = null;
-                    resourceItem = new ResourceItem();
+                    ResourceItem resourceItem = new ResourceItem();
                     resourceItem.UnloadResType = asyncLoadResItem.UnloadResType;
                     resourceItem.ExpireTime = asyncLoadResItem.ExpireTime;
                     resourceItem.Path = asyncLoadResItem.Path;

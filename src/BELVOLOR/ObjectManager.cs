@@ -96,7 +96,7 @@ namespace BELVOLOR
         /// Reuses a pooled copy for the path when one exists, otherwise loads with time-based
         /// unloading and clones; fExpireTime defaults to 300 seconds.
         /// </summary>
-        public GameObject Instantiate(string strPrefabPath, Transform parent = null, float fExpireTime = 300)
+        public GameObject Instantiate(string strPrefabPath, Transform parent = null, float fExpireTime = ResourceManager.DEFAULT_EXPIRE_TIME)
         {
             ResourceObject resourceObject = MMSingleton<ObjectManager>.Instance.GetResourceObjectFromRecyclePool(strPrefabPath);
             if (resourceObject == null)
@@ -421,7 +421,7 @@ namespace BELVOLOR
         {
             //此方法必须放在Update中，否则只有在Load的时候才判断资源的回收，在游戏场景没释放前切换的话就不会释放，极端情况下导致内存过高
             m_IntervalTimer += Time.deltaTime;
-            if (m_IntervalTimer < 60)
+            if (m_IntervalTimer < ResourceManager.DEFAULT_CHECK_UNLOAD)
             {
                 return;
             }
