@@ -36,7 +36,7 @@ public class IComparerAdapter : ILRuntime.Runtime.Enviorment.CrossBindingAdaptor
         /// </summary>
         protected override AdaptHelper.AdaptMethod[] GetAdaptMethods()
         {
-            var lst = new AdaptHelper.AdaptMethod[]
+            return new AdaptHelper.AdaptMethod[]
             {
                 new AdaptHelper.AdaptMethod()
                 {
@@ -44,8 +44,6 @@ public class IComparerAdapter : ILRuntime.Runtime.Enviorment.CrossBindingAdaptor
                     ParamCount = 2,
                 }
             };
-
-            return lst;
         }
 
         public Adaptor(ILRuntime.Runtime.Enviorment.AppDomain appdomain, ILRuntime.Runtime.Intepreter.ILTypeInstance instance) : base(appdomain, instance)

@@ -305,8 +305,8 @@ namespace BELVOLOR
                 if (PlayerPrefs.HasKey("LeaveTime"))
                 {
                     string strStopTime = PlayerPrefs.GetString("LeaveTime");
-                    DateTime strStopDate = DateTime.Parse(strStopTime);
-                    TimeSpan leaveTimeSpan = DateTime.Now - strStopDate;
+                    DateTime stopDate = DateTime.Parse(strStopTime);
+                    TimeSpan leaveTimeSpan = DateTime.Now - stopDate;
                     // An absence of 45 s or more resets the game; shorter ones only resync server
                     // time. For example, 30 s resyncs and 60 s resets.
                     if (leaveTimeSpan.TotalSeconds >= 45.0f)

@@ -80,8 +80,7 @@ namespace BELVOLOR
             // still throws.
             if (null == _huAssembly) return;
             var mgr = _huAssembly.GetType("DQ.CS2GSHandler");
-            MethodInfo methodInfo;
-            methodInfo = mgr.GetMethod("ReqServerTime");
+            MethodInfo methodInfo = mgr.GetMethod("ReqServerTime");
             methodInfo.Invoke(null, null);
         }
     }
